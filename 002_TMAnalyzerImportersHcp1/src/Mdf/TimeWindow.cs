@@ -1,0 +1,87 @@
+namespace TMAnalyzer.Importers.Hcp1.Mdf;
+
+/// <summary>
+/// A closed time range `[Start, Stop]` used to cut a signal's samples.
+/// </summary>
+/// <param name="Start">start time</param>
+/// <param name="Stop">stop time</param>
+public readonly record struct TimeWindow(double Start, double Stop)
+{
+	/// <summary>
+	/// The samples whose timestamp lies inside this window *with a closed
+	/// boundary*, `Start` and `Stop` themselves included. Timestamps and
+	/// samples must be parallel, as in `MdfSignal`: `Timestamps[i]` is the
+	/// timestamp of `Samples[i]`.
+	///
+	/// If there are samples before and at or after `Start` but none exactly at
+	/// `Start`, one at `Start` is synthesized holding the preceding sample's
+	/// value. Likewise one at `Stop` is synthesized, holding the last sample
+	/// up to `Stop`, if there is a sample after `Stop` and none exactly at it.
+	/// </summary>
+	internal (double[] Timestamps, double[] Samples) Apply(
+		double[] timestamps, double[] samples)
+	{
+		// Trailing elements of the longer array are ignored.
+		var length = Math.Min(timestamps.Length, samples.Length);
+
+		// Skips every sample before Start; stops at length so a window past the last timestamp
+		// leaves start == length.
+		var start = 0;
+		while (start < length && timestamps[start] < Start)
+			start++;
+
+		// end starts at start, so a window with Stop below Start yields an empty range rather than
+		// a negative count.
+		var end = start;
+		while (end < length && timestamps[end] <= Stop)
+			end++;
+
+		// Only when a sample precedes Start and one lies at or after it; a window before all
+		// samples synthesizes nothing.
+		var synthesizeStart = start > 0 && start < length
+			&& timestamps[start] != Start;
+		// end > 0 keeps end - 1 in range; end < length means some sample lies after Stop.
+		var synthesizeEnd = end < length && end > 0
+			&& timestamps[end - 1] != Stop;
+
+		var count = end - start;
+		if (!synthesizeStart && !synthesizeEnd)
+		{
+			// Nothing synthesized: the subrange, or the inputs themselves
+			// when the subrange covers both of them whole.
+			if (count == timestamps.Length && count == samples.Length)
+				return (timestamps, samples);
+
+			return (
+				timestamps[start..end],
+				samples[start..end]);
+		}
+
+		// Example: timestamps 0,1,2,3 with window [0.5, 2.5] keep 1,2 and add 0.5 and 2.5, so size
+		// is 4.
+		var size = count + (synthesizeStart ? 1 : 0) + (synthesizeEnd ? 1 : 0);
+		var newTimestamps = new double[size];
+		var newSamples = new double[size];
+		var index = 0;
+
+		if (synthesizeStart)
+		{
+			newTimestamps[index] = Start;
+			// The value in force at Start is the last one sampled before it.
+			newSamples[index] = samples[start - 1];
+			index++;
+		}
+		Array.Copy(timestamps, start, newTimestamps, index, count);
+		Array.Copy(samples, start, newSamples, index, count);
+		index += count;
+		if (synthesizeEnd)
+		{
+			newTimestamps[index] = Stop;
+			// end - 1 is the last sample at or before Stop, which may be the synthesized start's
+			// source when count is 0.
+			newSamples[index] = samples[end - 1];
+		}
+
+		return (newTimestamps, newSamples);
+	}
+}

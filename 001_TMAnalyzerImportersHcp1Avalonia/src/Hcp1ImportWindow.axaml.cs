@@ -351,7 +351,7 @@ public partial class Hcp1ImportWindow : Window
             _vm.SetStatus(_vm.GenerateProject && ImportResult is null
                     && string.IsNullOrEmpty(_vm.ProjectPath)
                 ? "Generating the project failed."
-                : "Import failed.", error: true);
+                : "Import failed.", isError: true);
             _vm.AppendLog(ex.Message);
         }
         finally
@@ -362,7 +362,7 @@ public partial class Hcp1ImportWindow : Window
 
     private bool Validate()
     {
-        bool Fail(string message) { _vm.SetStatus(message, error: true); return false; }
+        bool Fail(string message) { _vm.SetStatus(message, isError: true); return false; }
         // When generating, project and .meas are not checked because the generator produces them.
         if (_vm.GenerateProject)
         {

@@ -404,7 +404,7 @@ public sealed class Hcp1Importer : IMeasurementImporter
 
         // An absent or empty PDU reference task leaves all three maps empty; splitting still goes
         // on without these references.
-        if (!prepared.Tasks.TryGetValue(config.PduReference, out PreparedTask? pduTask) || pduTask.TimeStamps.Length == 0)
+        if (!prepared.Tasks.TryGetValue(config.PduReference, out PreparedTask pduTask) || pduTask.TimeStamps.Length == 0)
         {
             warnings.Add($"{label}the PDU reference task has no data; FlexRay cycles, offsets and checkpoints are unavailable");
             return (cycles, offsets, checkpoints);

@@ -4,7 +4,7 @@ namespace TMAnalyzer.Importers.Hcp1.Tests;
 
 /// <summary>A task simulated on an HCP1 processor: activated every period, running for its runtime.</summary>
 public sealed record SimTask(int Id, string Name, int Proc, int Core, int Prio, double PeriodMs, long RuntimeTicks,
-    double PhaseMs = 0, long[]? Parent = null, bool PseudoPeriodic = false);
+    double PhaseMs = 0, long[]? Parent = null, bool PseudoPeriodic = false, Func<int, double>? DelayMs = null);
 
 /// <summary>
 /// Simulates a recording of HCP1 tasks on two processors whose clocks are offset, and writes it as
@@ -23,14 +23,16 @@ public sealed class TestRecording
     public int PduReference { get; init; }
     /// <summary>Recording time stretches (ms) with no samples.</summary>
     public List<(double From, double To)> Holes { get; init; } = new();
-    /// <summary>Adds a start-time channel (.Start) and the .meas start_time field.</summary>
+    /// <summary>Records start/terminate: a start-time channel (.Start, named by the .meas start_time) and the terminate tick as response.</summary>
     public bool StartTimes { get; init; }
     public JObject? ScheduleDisplacement { get; init; }
 
     public static string Prelude(int proc) => $"M{proc + 1}_task-App_";
 
     /// <summary>The activation ticks a task is recorded with, on its processor's clock.</summary>
-    public long ActivationTick(SimTask task, int k) => (long)Math.Round((task.PhaseMs + k * task.PeriodMs) * Frequency / 1000) + ClockOffsets[task.Proc];
+    public long ActivationTick(SimTask task, int k) => (long)Math.Round(ActivationMs(task, k) * Frequency / 1000) + ClockOffsets[task.Proc];
+
+    private static double ActivationMs(SimTask task, int k) => task.PhaseMs + k * task.PeriodMs + (task.DelayMs?.Invoke(k) ?? 0);
 
     public (string Mdf, string Meas) Write(string directory, string name = "recording")
     {
@@ -43,16 +45,17 @@ public sealed class TestRecording
             var cur = new List<double>();
             var cnt = new List<double>();
             var start = new List<double>();
-            for (int k = 0; task.PhaseMs + k * task.PeriodMs < DurationMs; k++)
+            for (int k = 0; ActivationMs(task, k) < DurationMs; k++)
             {
-                double activationMs = task.PhaseMs + k * task.PeriodMs;
+                double activationMs = ActivationMs(task, k);
                 // sampled when the job ends, plus 10 us of transfer
                 double sampleMs = activationMs + task.RuntimeTicks * 1000.0 / Frequency + 0.01;
                 if (Holes.Any(h => sampleMs >= h.From && sampleMs < h.To))
                     continue;
                 time.Add(sampleMs / 1000);
                 act.Add(ActivationTick(task, k) % (1L << 32));
-                cur.Add(task.RuntimeTicks);
+                // in start/terminate recordings the response channel carries the terminate tick
+                cur.Add(StartTimes ? (ActivationTick(task, k) + task.RuntimeTicks) % (1L << 32) : task.RuntimeTicks);
                 cnt.Add((k + 1) % 65536);
                 start.Add(ActivationTick(task, k) % (1L << 32));
             }

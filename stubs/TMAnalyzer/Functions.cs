@@ -101,8 +101,8 @@ namespace TMAnalyzer.Core.Functions
     }
 
     /// <summary>
-    /// Exports the .meas configuration that the HCP1 importer reads: every task not ignored, with
-    /// its signals as <c>%TASK_PRELUDE_&lt;device&gt;%&lt;task&gt;%ACT|CUR|CNT%</c> placeholders,
+    /// Exports the .meas configuration that the HCP1 importer reads: every task, measured unless it
+    /// is ignored, with its signals as <c>%TASK_PRELUDE_&lt;device&gt;%&lt;task&gt;%ACT|CUR|CNT%</c> placeholders,
     /// one device per processor, and a sync configuration with one activation per processor whose
     /// signal is left for the importer's defaults.
     /// </summary>
@@ -114,13 +114,13 @@ namespace TMAnalyzer.Core.Functions
         public void ExportConfig(string measPath)
         {
             SystemSetting settings = project.SystemSetting;
-            List<OsTask> tasks = settings.Tasks.Where(t => !t.Ignore).OrderBy(t => t.Id).ToList();
+            List<OsTask> tasks = settings.Tasks.OrderBy(t => t.Id).ToList();
             var meas = new JObject
             {
                 ["frequence"] = project.Frequency,
                 ["hyperperiod_length"] = calculator.HyperperiodMs(),
                 ["sync"] = settings.SyncTask?.Id ?? 0,
-                ["pdu_reference"] = tasks.FirstOrDefault(t => t.PduReference)?.Id ?? 0,
+                ["pdu_reference"] = tasks.FirstOrDefault(t => t.PduReference && !t.Ignore)?.Id ?? 0,
                 ["threshold"] = DefaultThreshold,
                 ["flexray_cycle_signal"] = "",
                 ["flexray_offset_signal"] = "",
@@ -133,7 +133,7 @@ namespace TMAnalyzer.Core.Functions
                     ["core"] = t.Core,
                     ["proc"] = t.Processor,
                     ["prio"] = t.Priority,
-                    ["measured"] = true,
+                    ["measured"] = !t.Ignore,
                     ["pseudo_periodic"] = t.IsPseudoPeriodic,
                     ["cooperative"] = t.IsCooperative,
                     ["parents"] = JArray.FromObject(calculator.Parents(t)),

@@ -1,0 +1,98 @@
+using System.IO.Compression;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TMAnalyzer.Core.Functions;
+using TMAnalyzer.Core.Importers;
+using TMAnalyzer.Importers.Hcp1.Avalonia;
+using TMAnalyzer.Model.ProjectSettings;
+using TMAnalyzer.Model.SystemSettings;
+
+namespace TMAnalyzer.Importers.Hcp1.Tests;
+
+/// <summary>The importer window, opened as the host opens it; its settings file lives under a temporary home.</summary>
+public sealed class WindowTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-window-").FullName;
+
+    public WindowTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private sealed class Host(Window owner, string policies) : IImporterHost
+    {
+        public object? OwnerWindow => owner;
+        public string PoliciesPath => policies;
+    }
+
+    private static async Task<T> WaitFor<T>(Func<T?> find) where T : class
+    {
+        for (var started = DateTime.UtcNow; DateTime.UtcNow - started < TimeSpan.FromSeconds(60);)
+        {
+            Dispatcher.UIThread.RunJobs();
+            if (find() is { } found)
+                return found;
+            await Task.Delay(20);
+        }
+        throw new TimeoutException();
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        Point centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, MouseButton.Left);
+        window.MouseUp(centre, MouseButton.Left);
+    }
+
+    private static Button Button(Window window, string content) =>
+        window.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content);
+
+    /// <summary>Opens the importer window from the host's call; returns the call and the window.</summary>
+    private (Task<string?> Run, Hcp1ImportWindow Window, Hcp1ImportViewModel Model) Open()
+    {
+        var owner = new Window();
+        owner.Show();
+        Task<string?> run = new Hcp1ImporterUi().RunAsync(new Host(owner, Path.Combine(_dir, "policies")), CancellationToken.None);
+        Dispatcher.UIThread.RunJobs();
+        var window = owner.OwnedWindows.OfType<Hcp1ImportWindow>().Single();
+        return (run, window, (Hcp1ImportViewModel)window.DataContext!);
+    }
+
+    [AvaloniaFact]
+    public async Task RunsFromAnExistingProjectToASavedAmf()
+    {
+        (string mdf, string meas) = TestRecording.TwoProcessors().Write(Path.Combine(_dir, "recording"));
+        var project = new CurrentProject("hcp1", 100_000_000, "", 1, 0);
+        project.SystemSetting.Tasks.AddRange(Enumerable.Range(1, 4).Select(id => new OsTask { Id = id, Name = $"task {id}" }));
+        string projectPath = Path.Combine(_dir, "hcp1.json");
+        ProjectFileService.SaveAsJsonFile(projectPath, project);
+
+        var (run, window, model) = Open();
+        model.ProjectPath = projectPath;
+        model.MeasPath = meas;
+        model.MdfPath = mdf;
+        string output = Path.Combine(_dir, "recording", "recording_timealyzer");
+        Assert.Equal(output, model.OutputDirectory);
+        Click(window, Button(window, "Run"));
+
+        Window chooser = await WaitFor(() => window.OwnedWindows.FirstOrDefault());
+        TextBox name = chooser.GetVisualDescendants().OfType<TextBox>().First(t => t.Watermark == "File name");
+        name.Focus();
+        name.SelectAll();
+        string amf = Path.Combine(_dir, "run.amf");
+        chooser.KeyTextInput(amf);
+        Click(chooser, Button(chooser, "OK"));
+
+        Assert.Equal(amf, await await WaitFor(() => run.IsCompleted ? run : null));
+        using ZipArchive zip = ZipFile.OpenRead(amf);
+        string[] bins = Directory.GetFiles(Path.Combine(output, "out"), "data_*.bin").Select(Path.GetFileName).Order().ToArray()!;
+        Assert.Equal([.. bins, "measurement.json", "recording.meas"], zip.Entries.Select(e => e.Name).Order());
+        Assert.Contains($"{bins.Length} hyperperiod file(s) written", model.LogText);
+        Assert.Equal("Done.", model.StatusText);
+    }
+}

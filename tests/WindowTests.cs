@@ -95,4 +95,32 @@ public sealed class WindowTests : IDisposable
         Assert.Contains($"{bins.Length} hyperperiod file(s) written", model.LogText);
         Assert.Equal("Done.", model.StatusText);
     }
+
+    [AvaloniaFact]
+    public async Task ValidatesTheFieldsAndRemembersThemBetweenRuns()
+    {
+        var (run, window, model) = Open();
+        Click(window, Button(window, "Run"));
+        Assert.Equal("Select the TMAnalyzer project.", model.StatusText);
+        Assert.Contains("error", window.FindControl<TextBlock>("StatusLabel")!.Classes);
+
+        string project = Path.Combine(_dir, "p.json"), meas = Path.Combine(_dir, "p.meas"), mdf = Path.Combine(_dir, "broken.mf4");
+        foreach (string file in new[] { project, meas, mdf })
+            File.WriteAllText(file, "{}");
+        (model.ProjectPath, model.MeasPath, model.MdfPath, model.ModeIndex, model.SlicingIndex) = (project, meas, mdf, 1, 2);
+        Click(window, Button(window, "Run"));
+        Assert.Equal("Give the stretches to analyse, e.g. [0,60];[60,120].", model.StatusText);
+
+        // valid fields are remembered before the run, even when the run then fails
+        model.Slices = "[0,1]";
+        Click(window, Button(window, "Run"));
+        await WaitFor(() => model.StatusText == "Import failed." ? model : null);
+        Assert.Contains("is not an MDF file", model.LogText);
+        Click(window, Button(window, "Cancel"));
+        Assert.Null(await await WaitFor(() => run.IsCompleted ? run : null));
+
+        (_, _, model) = Open();
+        Assert.Equal((project, meas, 1, 2), (model.ProjectPath, model.MeasPath, model.ModeIndex, model.SlicingIndex));
+        Assert.False(model.GenerateProject);
+    }
 }

@@ -134,4 +134,50 @@ public sealed class GeneratorTests : IDisposable
         ImportResult result = ImportTests.Import(mdf, new Dictionary<string, string> { ["meas"] = output.MeasPath });
         Assert.Single(result.BinFiles);
     }
+
+    [Fact]
+    public void OnlyTheNamedSyncJobsGoOnTheFlexRayTimer()
+    {
+        string model = Model(Path.Combine(_dir, "uC1.amxmi"),
+            ("OS_5Q1_FrSyncnJob2_Chain_1of5_5ms_Task", 8, 5, []), ("OS_5Q1_FrSyncnJob8_Chain_1of5_5ms_Task", 8, 5, []),
+            ("OS_5Q1_FrSyncnJob10_5ms_Task", 8, 5, []), ("OS_5Q1_FrSyncnJob11_5ms_Task", 8, 5, []), ("OS_5Q1_FrSyncnJob3_5ms_Task", 8, 5, []));
+        var inputs = new Hcp1ProjectInputs("R1", "Oem", "hcp", model, null!, null!, null!, Path.Combine(_dir, "out"));
+
+        Hcp1ProjectOutput output = Hcp1ProjectGenerator.Generate(inputs);
+
+        CurrentProject project = ProjectFileService.LoadFromJson(output.ProjectPath, _dir);
+        Assert.Equal(["OS_5Q1_FrSyncnJob10_5ms_Task", "OS_5Q1_FrSyncnJob2_Chain_1of5_5ms_Task"],
+            project.SystemSetting.Tasks.Where(t => t.Timer?.Name == "FlxRay_Timer").Select(t => t.Name).Order());
+        // nothing but the uC1 model: a warning for each missing input
+        Assert.Equal(["no uC2 Amalthea model given; the project covers uC1 only",
+                      "hssl_pdus.csv not found in the stage-A results; HSSL not imported",
+                      "flxray_pdus.csv not found in the stage-A results; FLXRAY not imported",
+                      "can_pdus.csv not found in the stage-A results; CAN not imported",
+                      "lin_pdus.csv not found in the stage-A results; LIN not imported",
+                      "eth_pdus.csv not found in the stage-A results; ETH not imported",
+                      "Service_Mapping.csv not found in the stage-A results; SERVICE not imported",
+                      "Entity_Mapping.csv not found in the stage-A results; ENTITY not imported",
+                      "no LAH sheet given and no eventchain_HCP folder in the stage-A results; no event chains imported",
+                      "no TAConfig.json given; the exporter's default threshold stands"], output.Warnings);
+        Assert.Equal(["uC1"], project.SystemSetting.Processors.Select(p => p.Name));
+
+        var missing = Assert.Throws<FileNotFoundException>(() => Hcp1ProjectGenerator.Generate(inputs with { AmaltheaUc2 = Path.Combine(_dir, "none.amxmi") }));
+        Assert.Equal("The uC2 Amalthea model was not found.", missing.Message);
+    }
+
+    [Fact]
+    public void ALahSheetReplacesTheChainFolder()
+    {
+        Hcp1ProjectInputs inputs = Inputs(_dir);
+        var lah = LahTests.Sheet(_dir);
+        File.Copy(lah.BusPduSigFile, Path.Combine(inputs.StageAResults, "bus_pdu_sig.csv"));
+        var log = new List<string>();
+
+        Hcp1ProjectOutput output = Hcp1ProjectGenerator.Generate(inputs with { Artifacts = new Dictionary<string, string> { ["lah"] = lah.LahFile } }, log.Add);
+
+        Assert.Equal(["Brake.graphml", "Steer.graphml"], Directory.GetFiles(Path.Combine(inputs.OutputDirectory, "eventchain_HCP")).Select(Path.GetFileName).Order());
+        CurrentProject project = ProjectFileService.LoadFromJson(output.ProjectPath, _dir);
+        Assert.Equal(["Brake", "Steer"], project.SystemSetting.EventChains.Select(g => g.Graph.Get("name")).Order());
+        Assert.Contains(log, l => l.EndsWith("the chain folder " + Path.Combine(inputs.StageAResults, "eventchain_HCP") + " is not read"));
+    }
 }

@@ -81,4 +81,60 @@ public sealed class LahTests : IDisposable
             steer.Elements(G + "node").Select(n => $"{Data(n, "name")}/{Data(n, "nodeType")}").Order());
         Assert.Equal(["0.25"], steer.Elements(G + "edge").Select(e => Data(e, "time")).OfType<string>().Distinct());
     }
+
+    [Fact]
+    public void TheSheetLayoutComesFromItsHeader()
+    {
+        string lah = Path.Combine(_dir, "aliases.csv");
+        // other column order, an alias, a comma as delimiter and no optional columns
+        File.WriteAllText(lah, " anforderungstyp ,Chain Name,Sender SWC,Sender Runnable,Signal Name,Receiver SWC,Receiver Runnable," +
+            "Event Chain Execution Time,Data Age,Latency Constraint Type,Prevent Data Loss\n" +
+            "Funktionale Anf.,C1,S,R1,Sig,T,R2,1.5 s,age 12.5 ms,reaction (forward),True\n" +
+            "Funktionale Anf.,C1,S,R1,Sig,T,R2,,,Age,true\n");
+
+        var records = LahParser.Parse(lah);
+
+        var (first, second) = (records[0], records[1]);
+        Assert.Equal(("C1", "Funktionale Anf."), (first.ChainName, first.AnfTyp));
+        Assert.Equal((1500.0, 12.5, true), (first.EventChainExecTimeUpperBound, first.DataAge, first.PreventDataLoss));
+        Assert.Equal(GraphMLEventChainExtension.LatencyConstraintType.LatencyAndReaction, first.LatencyConstraintType);
+        Assert.Equal((double.NaN, false, -1), (second.DataAge, second.PreventDataLoss, second.SenderKey));
+        Assert.Equal(GraphMLEventChainExtension.LatencyConstraintType.Latency, second.LatencyConstraintType);
+        Assert.Equal("1:0:2:3:4:5:6:7:8:9:10:-1:-1:-1:-1:-1", LahColumns.FromHeader(LahParser.ReadHeader(lah)).ToString());
+
+        File.WriteAllText(lah, "Chain Name;Anf._Typ;Sender SWC;Sender Runnable;Signal Name;Receiver SWC;Receiver Runnable;Event Chain Execution Time;Latency Constraint Type;Prevent Data Loss\n");
+        var missing = Assert.Throws<InvalidDataException>(() => LahParser.Parse(lah));
+        Assert.StartsWith("LAH sheet has no \"Data Age\" column; header: Chain Name, Anf._Typ,", missing.Message);
+    }
+
+    [Fact]
+    public void ExecutionTimesSyncsAndSignalsAreReadFromTheirCells()
+    {
+        var record = new LahRecord { EventChainExecTime = "500 µs - 2 ms", StimulusSync = "3ms", ResponseSync = "> 1.5 ms" };
+        Assert.Equal((0.5, 2.0), (record.EventChainExecTimeLowerBound, record.EventChainExecTimeUpperBound));
+        Assert.Equal("0.5ms - 2ms", record.EventChainExecTime);
+        // a sync without relation is an upper bound
+        Assert.Equal((RestrictionRelation.LessEqualThan, 3.0), (record.StimulusSyncRelation, record.StimulusSyncWidth));
+        Assert.Equal(">1.5ms", record.ResponseSync);
+        Assert.Equal(RestrictionRelation.NotEqualTo, new LahRecord { StimulusSync = "!= 2ms" }.StimulusSyncRelation);
+        Assert.Equal(RestrictionRelation.None, new LahRecord { StimulusSync = "n/a" }.StimulusSyncRelation);
+        Assert.Equal(250.0, new LahRecord { EventChainExecTime = "0.25 s" }.EventChainExecTimeUpperBound);
+        Assert.Equal("can't parse unit from 5", Assert.Throws<ArgumentException>(() => new LahRecord { EventChainExecTime = "5" }).Message);
+
+        Assert.Equal(["a", "b", "c"], new LahRecord { SignalName = "a\r\nb\n\nc", ChainName = "C" }.SplitSignals().Select(r => r.SignalName));
+        Assert.All(new LahRecord { SignalName = "a\nb", ChainName = "C" }.SplitSignals(), r => Assert.Equal("C", r.ChainName));
+    }
+
+    [Fact]
+    public void TheSheetOfAPlatformIsFoundInItsFolder()
+    {
+        foreach (string file in new[] { "old/Archiv/LAH_PPE.csv", "run/lah_ppe.CSV", "~$LAH_PPE.csv", "LAH_PPC.csv" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_dir, file))!);
+            File.WriteAllText(Path.Combine(_dir, file), Header);
+        }
+        Assert.Equal(Path.Combine(_dir, "run", "lah_ppe.CSV"), LahParser.FindInFolder(_dir, "ppe"));
+        Assert.Null(LahParser.FindInFolder(_dir, "XY"));
+        Assert.Null(LahParser.FindInFolder(Path.Combine(_dir, "none"), "PPE"));
+    }
 }

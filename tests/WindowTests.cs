@@ -20,7 +20,8 @@ public sealed class WindowTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-window-").FullName;
 
-    public WindowTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "config"));
+    // The configuration folder must exist, or the settings fall back to a path relative to the working directory.
+    public WindowTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_dir, "config")).FullName);
 
     public void Dispose() => Directory.Delete(_dir, true);
 

@@ -47,14 +47,14 @@ public sealed class LahTests : IDisposable
         XElement brake = XDocument.Load(Path.Combine(_dir, "chains", "Brake.graphml")).Root!.Element(G + "graph")!;
         Assert.Equal("Brake", Data(brake, "name"));
         var nodes = brake.Elements(G + "node").ToDictionary(n => (string)n.Attribute("id")!);
-        string Node(string id) => $"{Data(nodes[id], "name")}/{Data(nodes[id], "nodeType")}/{Data(nodes[id], "nodeEvent")}";
+        string Node(string id) => $"{Data(nodes[id], "nodeName")}/{Data(nodes[id], "nodeType")}/{Data(nodes[id], "nodeEvent")}";
         // an In and an Out node per entity: the sensor, the controller, the FlexRay signal and the light's signal
         Assert.Equal(["R_Read/SwcEvent/In", "R_Read/SwcEvent/Out", "R_Ctrl/SwcEvent/In", "R_Ctrl/SwcEvent/Out",
                       "BrakeCmd/SignalEvent/In", "BrakeCmd/SignalEvent/Out", "BrakeLight/SignalEvent/In", "BrakeLight/SignalEvent/Out"],
             nodes.Keys.Select(Node));
 
-        var edges = brake.Elements(G + "edge").Select(e => (From: Data(nodes[(string)e.Attribute("source")!], "name") + "/" + Data(nodes[(string)e.Attribute("source")!], "nodeEvent"),
-            To: Data(nodes[(string)e.Attribute("target")!], "name") + "/" + Data(nodes[(string)e.Attribute("target")!], "nodeEvent"), Edge: e)).ToList();
+        var edges = brake.Elements(G + "edge").Select(e => (From: Data(nodes[(string)e.Attribute("source")!], "nodeName") + "/" + Data(nodes[(string)e.Attribute("source")!], "nodeEvent"),
+            To: Data(nodes[(string)e.Attribute("target")!], "nodeName") + "/" + Data(nodes[(string)e.Attribute("target")!], "nodeEvent"), Edge: e)).ToList();
         var flow = Assert.Single(edges, e => e.From == "R_Read/Out" && e.To == "R_Ctrl/In" && Data(e.Edge, "edgeType") == "DataFlow");
         Assert.Equal("BrakePedal", Data(flow.Edge, "signals"));
         Assert.Equal("LatencyAndAge", Data(flow.Edge, "latencyConstraintType"));
@@ -78,7 +78,7 @@ public sealed class LahTests : IDisposable
         // the Ethernet end is named by its two signals, the entity of the mapping becomes a placeholder
         Assert.Equal(["SteerAngle/SignalEvent", "SteerAngle/SignalEvent", "SteerRate/SignalEvent", "SteerRate/SignalEvent",
                       "Swc_Torque/Placeholder", "Swc_Torque/Placeholder"],
-            steer.Elements(G + "node").Select(n => $"{Data(n, "name")}/{Data(n, "nodeType")}").Order());
+            steer.Elements(G + "node").Select(n => $"{Data(n, "nodeName")}/{Data(n, "nodeType")}").Order());
         Assert.Equal(["0.25"], steer.Elements(G + "edge").Select(e => Data(e, "time")).OfType<string>().Distinct());
     }
 

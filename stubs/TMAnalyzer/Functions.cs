@@ -52,7 +52,7 @@ namespace TMAnalyzer.Core.Functions
             XElement model = XDocument.Load(stream).Root ?? throw new InvalidDataException("Empty AMALTHEA model.");
             SystemSetting settings = Project.SystemSetting;
             int processor = settings.Processors.Count;
-            settings.Processors.Add(new Processor { Id = processor, Name = $"Processor_{processor}" });
+            settings.Processors.Add(new Processor { Name = $"Processor_{processor}" });
             if (settings.Timers.Count == 0)
                 settings.Timers.Add(new OsTimer { Id = 0, Name = "OS_Timer" });
 

@@ -99,7 +99,7 @@ namespace GraphMLEventChainExtension
 
     public static class NodeExtension
     {
-        public static void SetName(this Node node, string name) => node.Set("name", name);
+        public static void SetName(this Node node, string name) => node.Set("nodeName", name);
         public static void SetNodeType(this Node node, NodeType type) => node.Set("nodeType", type.ToString());
         public static void SetNodeEvent(this Node node, NodeEvent ev) => node.Set("nodeEvent", ev.ToString());
         public static void SetBusName(this Node node, string busName) => node.Set("busName", busName);
@@ -131,7 +131,7 @@ namespace GraphMLEventChainExtension
         [
             ("graph", ["name", "stimulusRestrictionRelation", "stimulusRestrictionValue", "stimulusRequirement", "stimulusDescription",
                        "responseRestrictionRelation", "responseRestrictionValue", "responseRequirement", "responseDescription"]),
-            ("node", ["name", "nodeType", "nodeEvent", "busName"]),
+            ("node", ["nodeName", "nodeType", "nodeEvent", "busName"]),
             ("edge", ["edgeType", "signals", "latencyConstraintType", "restrictionType", "time", "restrictionCondition",
                       "restrictionRelation", "timeDifferenceRestrictionType", "requirement", "description"])
         ];

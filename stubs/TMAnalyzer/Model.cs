@@ -48,7 +48,6 @@ namespace TMAnalyzer.Model.SystemSettings
 
     public class Processor
     {
-        public int Id { get; set; }
         public string Name { get; set; } = "";
     }
 

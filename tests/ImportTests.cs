@@ -47,6 +47,7 @@ public sealed class ImportTests : IDisposable
 
         var request = new ImportRequest { InputFiles = [mdf], WorkingDirectory = _dir };
         Assert.True(new Hcp1Importer().CanImport(request));
+        Assert.False(new Hcp1Importer().CanImport(new ImportRequest { InputFiles = [Path.ChangeExtension(mdf, ".meas")] }));
         ImportResult result = Import(mdf);
 
         Assert.True(result.BinFiles.Count >= 2, string.Join("\n", result.Warnings));

@@ -4,12 +4,8 @@ using TMAnalyzer.Importers.Hcp1.Mdf;
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
 /// <summary>The .meas configuration: placeholders, re-rooting onto the recording, defaults, stretches and windows.</summary>
-public sealed class ConfigTests : IDisposable
+public sealed class ConfigTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-config-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     /// <summary>A recording with the given channels, one group per source, three samples each.</summary>
     private MdfReader Recording(params (string Source, string[] Channels)[] groups)
     {

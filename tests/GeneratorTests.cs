@@ -9,12 +9,8 @@ using TMAnalyzer.Model.SystemSettings;
 
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
-public sealed class GeneratorTests : IDisposable
+public sealed class GeneratorTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-generate-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
 
     /// <summary>An AMALTHEA model: tasks with priority, periodic stimulus and runnable calls.</summary>

@@ -2,12 +2,8 @@ using TMAnalyzer.Core.Importers;
 
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
-public sealed class ImportTests : IDisposable
+public sealed class ImportTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-import-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     internal static ImportResult Import(string mdf, IReadOnlyDictionary<string, string>? options = null, string? workingDirectory = null) =>
         new Hcp1Importer().Import(new ImportRequest
         {

@@ -4,12 +4,8 @@ using TMAnalyzer.Model.EventChain;
 
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
-public sealed class LahTests : IDisposable
+public sealed class LahTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-lah-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     private static readonly XNamespace G = "http://graphml.graphdrawing.org/xmlns";
 
     internal const string Header = "Chain Name;Anf._Typ;Sender SWC;Sender Runnable;Signal Name;Receiver SWC;Receiver Runnable;" +

@@ -4,12 +4,8 @@ using TMAnalyzer.Importers.Hcp1.Preparation;
 
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
-public sealed class ModeAndStretchTests : IDisposable
+public sealed class ModeAndStretchTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-modes-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Fact]
     public void StartTerminateModeReadsTheStartTimes()
     {

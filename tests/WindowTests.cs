@@ -16,14 +16,10 @@ using TMAnalyzer.Model.SystemSettings;
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
 /// <summary>The importer window, opened as the host opens it; its settings file lives under a temporary home.</summary>
-public sealed class WindowTests : IDisposable
+public sealed class WindowTests : TempDirectoryTest
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("hcp1-window-").FullName;
-
     // The configuration folder must exist, or the settings fall back to a path relative to the working directory.
     public WindowTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_dir, "config")).FullName);
-
-    public void Dispose() => Directory.Delete(_dir, true);
 
     private sealed class Host(Window owner, string policies) : IImporterHost
     {

@@ -25,6 +25,10 @@ public sealed class AnalysisTests
         Assert.Equal([1, 20, 10, 20], net[2][1]);
         Assert.Equal(30, net[2][2][2]);
 
+        // tasks 2 and 3 are released together at 40 while task 1 runs: task 3 starts when task 2 ends
+        net = Net(IntervalIntersector.Intersect([Window(0, 100, 1, 5, 1), Window(40, 50, 9, 1, 2), Window(40, 70, 5, 1, 3)]));
+        Assert.Equal([1, 50, 20, 40], net[3][1]);
+
         var twice = Assert.Throws<InvalidOperationException>(() => IntervalIntersector.Intersect([Window(0, 10, 1, 1, 1), Window(0, 10, 1, 2, 1)]));
         Assert.EndsWith("The same activation was measured twice.", twice.Message);
     }

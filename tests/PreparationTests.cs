@@ -38,6 +38,12 @@ public sealed class PreparationTests
         Assert.Equal([7, 8, 9, 10, 11], task.ActivationCounter);
         Assert.All(task.Periods.Skip(1), p => Assert.Equal(1, p));
 
+        // three jobs lost in a row: a gap of 4 periods gets 3 jobs, one period apart
+        task = TaskPreparer.PrepareWithActivationAndResponse([1, 2, 6, 7], [0, 100, 500, 600], [5, 5, 5, 5], [1, 2, 6, 7],
+            pseudoPeriodic: false, periodMs: 1, shiftValue: 0, Frequency, threshold: 1.5);
+        Assert.Equal([0, 100, 200, 300, 400, 500, 600], task.Activation);
+        Assert.Equal([1, 2, 3, 4, 5, 6, 7], task.ActivationCounter);
+
         // a pseudo-periodic task keeps its gaps; negative counters are replaced by the job index
         task = TaskPreparer.PrepareWithActivationAndResponse([1, 2, 4], [0, 100, 300], [5, 5, 5], [-1, -1, -1],
             pseudoPeriodic: true, periodMs: 1, shiftValue: 0, Frequency, threshold: 1.5);

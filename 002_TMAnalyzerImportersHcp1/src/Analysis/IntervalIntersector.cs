@@ -165,10 +165,11 @@ public static class IntervalIntersector
             return (left, left);
 
         // Step 1: backward search for the nearest candidate, testing twice to allow
-        // equal start times or interval overlaps.
+        // equal start times or interval overlaps. A stretch that ends where the new one begins
+        // does not overlap it.
         while (left > 0 &&
                (toIntersect[Activation] <= intervals[left - 1][Activation] ||
-                toIntersect[Activation] <= intervals[left - 1][Terminate]))
+                toIntersect[Activation] < intervals[left - 1][Terminate]))
         {
             left--;
         }

@@ -35,9 +35,9 @@ public static class TaskLossFixer
         {
             if (periods[i] > threshold)
             {
-                // Number of records inserted before record i. For example, a period of 2.5 ×
-                // threshold truncates to 2.
-                uint count = (uint)Math.Truncate(periods[i] / threshold);
+                // Number of records inserted before record i: a gap of n periods has lost n - 1
+                // jobs. For example, a gap of 4.02 periods rounds to 4 and inserts 3.
+                uint count = (uint)(Math.Round(periods[i]) - 1);
                 if (count == 1)
                     AddOne(timeStamps, activation, activationCounter, retTimeStamps, retActivation, retResponse, retActivationCounter, i);
                 else
@@ -102,7 +102,7 @@ public static class TaskLossFixer
         {
             if (periods[i] > threshold)
             {
-                uint count = (uint)Math.Truncate(periods[i] / threshold);
+                uint count = (uint)(Math.Round(periods[i]) - 1);
                 if (count == 1)
                     AddOne(timeStamps, activation, activationCounter, retTimeStamps, retActivation, retStart, retTerminate, retActivationCounter, i);
                 else
@@ -212,7 +212,7 @@ public static class TaskLossFixer
         for (int i = 1; i < periods.Length; i++)
         {
             if (periods[i] > threshold)
-                missing += (int)Math.Truncate(periods[i] / threshold);
+                missing += (int)Math.Round(periods[i]) - 1;
         }
         return missing;
     }

@@ -37,11 +37,14 @@ public sealed class AnalysisTests
     public void NestedWindowsLoseOnlyWhatStartsDirectlyInsideThem()
     {
         var net = new Dictionary<long, SortedDictionary<long, long[]>>();
-        IntervalIntersector.IntersectNested([Window(0, 100, 1, 1, 1), Window(10, 30, 5, 1, 2), Window(15, 20, 9, 1, 3), Window(200, 210, 1, 2, 1)], net);
+        IntervalIntersector.IntersectNested([Window(0, 100, 1, 1, 1), Window(10, 30, 5, 1, 2), Window(15, 20, 9, 1, 3), Window(200, 210, 1, 2, 1),
+            Window(300, 310, 9, 2, 3), Window(310, 330, 1, 3, 1)], net);
         Assert.Equal(80, net[1][1][2]);
         Assert.Equal(15, net[2][1][2]);
         Assert.Equal(5, net[3][1][2]);
         Assert.Equal(10, net[1][2][2]);
+        // task 1 starts where task 3 terminates: back to back, both keep their runtimes
+        Assert.Equal((10, 20), (net[3][2][2], net[1][3][2]));
 
         Assert.Throws<InvalidOperationException>(() => IntervalIntersector.IntersectNested([Window(0, 10, 1, 1, 1), Window(0, 20, 1, 1, 2)], []));
     }

@@ -116,8 +116,8 @@ public sealed class ConfigTests : TempDirectoryTest
     public void ATimeWindowHoldsTheValuesInForceAtItsEdges()
     {
         var (time, samples) = new TimeWindow(0.5, 2.5).Apply([0, 1, 2, 3], [10, 11, 12, 13]);
-        Assert.Equal([0.5, 1, 2, 2.5], time);
-        Assert.Equal([10, 11, 12, 12], samples);
+        Assert.Equal([1, 2, 2.5], time);
+        Assert.Equal([11, 12, 12], samples);
 
         // exact edges synthesize nothing; a window before every sample is empty
         Assert.Equal([1, 2], new TimeWindow(1, 2).Apply([0, 1, 2, 3], [10, 11, 12, 13]).Timestamps);

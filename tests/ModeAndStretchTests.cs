@@ -21,6 +21,8 @@ public sealed class ModeAndStretchTests : TempDirectoryTest
         Assert.All(tasks[1], row => Assert.Equal(row[3], row[1]));
         Assert.All(tasks[1], row => Assert.Equal(5_000, row[2]));
         Assert.Equal(25_000, Assert.Single(tasks[2])[2]);
+        // uC2's clock runs 123457 ticks apart: its 1 ms task lands on uC1's, start and activation alike
+        Assert.Equal(tasks[1].Select(r => (r[1], r[3])), tasks[4].Select(r => (r[1], r[3])));
     }
 
     [Fact]
@@ -51,13 +53,18 @@ public sealed class ModeAndStretchTests : TempDirectoryTest
     public void AutomaticSlicingCutsAtTheGapOfThePduReferenceTask()
     {
         var recording = TestRecording.TwoProcessors();
-        (string mdf, _) = new TestRecording { Tasks = recording.Tasks, Sync = 2, PduReference = 3, DurationMs = 110, Holes = [(45, 60)] }.Write(_dir);
+        (string mdf, _) = new TestRecording { Tasks = recording.Tasks, Sync = 2, PduReference = 3, DurationMs = 110, Holes = [(45, 60.5)] }.Write(_dir);
 
         ImportResult result = ImportTests.Import(mdf, new Dictionary<string, string> { ["autoslice"] = "true", ["slices"] = "[0,1]" });
 
         // the PDU reference task's last job before the gap ends at 40.71 ms, its first after it at 60.71 ms
         Assert.Contains("the recording is not continuous; it was cut into 2 stretches: ]-inf,0.04071[, ]0.06071,inf[", result.Warnings);
         Assert.Equal(2, result.Warnings.Count(w => w.Contains("hyperperiod(s), written as")));
+        // the 10 ms sync task resumes later, at 70.1 ms: the stretch holds only the jobs recorded
+        // in it, and its first hyperperiod starts with the 1 ms job 80 at 79.2 ms
+        var (_, _, tasks) = ImportTests.ReadBin(result.BinFiles[1]);
+        Assert.Equal(Enumerable.Range(80, 10).Select(c => ((long)c, (c - 80) * 100_000L, 5_000L)), tasks[1].Select(r => (r[0], r[3], r[2])));
+        Assert.Equal([9, 90_000, 25_000, 90_000], Assert.Single(tasks[2]));
     }
 
     private static TestRecording Drifting(JObject displacement, Func<int, double> delayMs) => new()

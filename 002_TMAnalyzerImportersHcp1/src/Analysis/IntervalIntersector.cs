@@ -584,8 +584,8 @@ public static class IntervalIntersector
         {
             var interval = new NestedInterval(row);
 
-            // Every window which ended before this one started is complete now.
-            while (stack.Count > 0 && stack[^1].Terminate < interval.Start)
+            // Every window which ended before this one started, or where it starts, is complete now.
+            while (stack.Count > 0 && stack[^1].Terminate <= interval.Start)
             {
                 Emit(stack[^1], netData);
                 stack.RemoveAt(stack.Count - 1);

@@ -13,9 +13,8 @@ public readonly record struct TimeWindow(double Start, double Stop)
 	/// samples must be parallel, as in `MdfSignal`: `Timestamps[i]` is the
 	/// timestamp of `Samples[i]`.
 	///
-	/// If there are samples before and at or after `Start` but none exactly at
-	/// `Start`, one at `Start` is synthesized holding the preceding sample's
-	/// value. Likewise one at `Stop` is synthesized, holding the last sample
+	/// Nothing is synthesized at `Start`: the window holds only the samples
+	/// recorded in it. One at `Stop` is synthesized, holding the last sample
 	/// up to `Stop`, if there is a sample after `Stop` and none exactly at it.
 	/// </summary>
 	internal (double[] Timestamps, double[] Samples) Apply(
@@ -36,16 +35,12 @@ public readonly record struct TimeWindow(double Start, double Stop)
 		while (end < length && timestamps[end] <= Stop)
 			end++;
 
-		// Only when a sample precedes Start and one lies at or after it; a window before all
-		// samples synthesizes nothing.
-		var synthesizeStart = start > 0 && start < length
-			&& timestamps[start] != Start;
 		// end > 0 keeps end - 1 in range; end < length means some sample lies after Stop.
 		var synthesizeEnd = end < length && end > 0
 			&& timestamps[end - 1] != Stop;
 
 		var count = end - start;
-		if (!synthesizeStart && !synthesizeEnd)
+		if (!synthesizeEnd)
 		{
 			// Nothing synthesized: the subrange, or the inputs themselves
 			// when the subrange covers both of them whole.
@@ -57,28 +52,19 @@ public readonly record struct TimeWindow(double Start, double Stop)
 				samples[start..end]);
 		}
 
-		// Example: timestamps 0,1,2,3 with window [0.5, 2.5] keep 1,2 and add 0.5 and 2.5, so size
-		// is 4.
-		var size = count + (synthesizeStart ? 1 : 0) + (synthesizeEnd ? 1 : 0);
+		// Example: timestamps 0,1,2,3 with window [0.5, 2.5] keep 1,2 and add 2.5, so size is 3.
+		var size = count + (synthesizeEnd ? 1 : 0);
 		var newTimestamps = new double[size];
 		var newSamples = new double[size];
 		var index = 0;
 
-		if (synthesizeStart)
-		{
-			newTimestamps[index] = Start;
-			// The value in force at Start is the last one sampled before it.
-			newSamples[index] = samples[start - 1];
-			index++;
-		}
 		Array.Copy(timestamps, start, newTimestamps, index, count);
 		Array.Copy(samples, start, newSamples, index, count);
 		index += count;
 		if (synthesizeEnd)
 		{
 			newTimestamps[index] = Stop;
-			// end - 1 is the last sample at or before Stop, which may be the synthesized start's
-			// source when count is 0.
+			// end - 1 is the last sample at or before Stop, which lies before Start when count is 0.
 			newSamples[index] = samples[end - 1];
 		}
 

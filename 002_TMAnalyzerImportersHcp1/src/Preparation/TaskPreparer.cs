@@ -122,8 +122,11 @@ public static class TaskPreparer
             periods = fixedLoss.Periods;
         }
 
-        // Response is derived here as terminate minus activation. Activation is not decremented in
-        // this pipeline.
+        // Activation, start and terminate are moved onto the reference clock, as activations are in
+        // the activation/response pipeline. Response is derived here as terminate minus activation.
+        ArrayOps.DecrementArray(acts, shiftValue);
+        ArrayOps.DecrementArray(st, shiftValue);
+        ArrayOps.DecrementArray(term, shiftValue);
         var response = new long[acts.Length];
         for (int i = 0; i < acts.Length; i++)
             response[i] = term[i] - acts[i];

@@ -38,11 +38,11 @@ public sealed class GeneratorTests : TempDirectoryTest
             ("OS_5Q1_FrSyncnJob1_Chain_1of5_5ms_Task", 8, 5, ["FrIf_JobList"]),
             ("OS_5Q1_FrSyncnJob03_5ms_Task", 8, 5, ["FrIf_Job03"]),
             ("OS_5Q1_UGW_1ms_Task", 9, 1, ["Ugw_Route", "Swc_Torque_Rx"]),
-            ("OS_1D2_Chain_VDSO_1of10_5ms_Task", 6, 5, ["Vdso_Main"]),
-            ("OS_1B1_5ms_Task", 6, 5, ["Swc_B_runnable_5ms"]));
+            ("OS_1D2_Chain_VDSO_1of10_5ms_Task", 6, 5, ["Vdso_Main"]));
         string uc2 = Model(Path.Combine(dir, "uC2.amxmi"),
             ("OS_1ms_Task_uC2", 10, 1, ["MoFFrm_uC2_Rx", "Swc_Torque_Rx"]),
-            ("OS_10ms_Task_uC2", 5, 10, ["BswM_MainFunction"]));
+            ("OS_10ms_Task_uC2", 5, 10, ["BswM_MainFunction"]),
+            ("OS_1C1_5ms_Task", 6, 5, ["Swc_B_runnable_5ms"]));
 
         string stageA = Directory.CreateDirectory(Path.Combine(dir, "results")).FullName;
         File.WriteAllText(Path.Combine(stageA, "hssl_pdus.csv"),
@@ -51,7 +51,7 @@ public sealed class GeneratorTests : TempDirectoryTest
         File.WriteAllText(Path.Combine(stageA, "FlexRay_A.csv"), "Bus;Pdu;Runnable\nFR_A;PDU_Speed;FrIf_JobList\n");
         File.WriteAllText(Path.Combine(stageA, "FlexRay_B.csv"), "Bus;Pdu;Runnable\nFR_A;PDU_Yaw;FrIf_Job03\n");
         File.WriteAllText(Path.Combine(stageA, "can_pdus.csv"), "Bus;Pdu;Runnable\nCAN_1;PDU_Door;BswM_MainFunction\n");
-        File.WriteAllText(Path.Combine(stageA, "Entity_Mapping.csv"), "Entity;Replacement\nSwc_Torque;Swc_Torque_Rx\n");
+        File.WriteAllText(Path.Combine(stageA, "Entity_Mapping.csv"), "Swc_Torque;Swc_Torque_Rx\n");
         string chains = Directory.CreateDirectory(Path.Combine(stageA, "eventchain_HCP")).FullName;
         File.WriteAllText(Path.Combine(chains, "Torque.graphml"),
             """<graphml xmlns="http://graphml.graphdrawing.org/xmlns"><graph id="G"><data key="name">Torque</data><node id="n0" /><node id="n1" /><edge id="e0" source="n0" target="n1" /></graph></graphml>""");
@@ -78,18 +78,18 @@ public sealed class GeneratorTests : TempDirectoryTest
         Assert.Equal(["OS_Timer", "FlxRay_Timer"], settings.Timers.Select(t => t.Name));
         Assert.True(Task("OS_Core0_Shutdown_Task").Ignore);
         string[] Applied(string application) => settings.Tasks.Where(t => t.Application == application).Select(t => t.Name!).Order().ToArray();
-        Assert.Equal(["OS_1B1_5ms_Task", "OS_1ms_Task"], Applied("SWC"));
+        Assert.Equal(["OS_1C1_5ms_Task", "OS_1ms_Task"], Applied("SWC"));
         Assert.Equal(["OS_5Q1_FrJobList_5ms_Task"], Applied("COM"));
         Assert.Equal(settings.Tasks.Count - 3, Applied("BSW").Length);
         Assert.Equal("OS_2Q1_1000ms_Task", settings.SyncTask?.Name);
         Assert.Same(Task("OS_2Q1_1000ms_Task"), settings.SyncTask);
         Assert.True(Task("OS_5Q1_UGW_1ms_Task").IsPseudoPeriodic);
         Assert.True(Task("OS_5Q1_FrSyncnJob1_Chain_1of5_5ms_Task").PduReference);
-        var chained = Assert.IsType<OsTaskChained>(Task("OS_1B1_5ms_Task"));
+        var chained = Assert.IsType<OsTaskChained>(Task("OS_1C1_5ms_Task"));
         Assert.Same(Task("OS_1D2_Chain_VDSO_1of10_5ms_Task"), Assert.Single(chained.Parent).Task);
         Assert.Equal(["OS_5Q1_FrJobList_5ms_Task", "OS_5Q1_FrSyncnJob03_5ms_Task", "OS_5Q1_FrSyncnJob1_Chain_1of5_5ms_Task"],
             settings.Tasks.Where(t => t.Timer?.Name == "FlxRay_Timer").Select(t => t.Name).Order());
-        Assert.Equal("OS_Timer", Task("OS_1B1_5ms_Task").Timer?.Name);
+        Assert.Equal("OS_Timer", Task("OS_1C1_5ms_Task").Timer?.Name);
 
         Assert.Equal(["PDU_Torque", "PDU_Speed", "PDU_Yaw", "PDU_Door"], settings.TimedPdus.OrderBy(p => p.Id).Select(p => p.Name));
         Assert.Equal(["HSSL_uC1_uC2", "FR_A", "CAN_1"], settings.DataBuses.OrderBy(b => b.Id).Select(b => b.Name));
@@ -111,9 +111,12 @@ public sealed class GeneratorTests : TempDirectoryTest
         Assert.Equal(Task("OS_2Q1_1000ms_Task").Id, (int)meas["sync"]!);
         Assert.Equal(Task("OS_5Q1_FrSyncnJob1_Chain_1of5_5ms_Task").Id, (int)meas["pdu_reference"]!);
         Assert.Equal(1000, (double)meas["hyperperiod_length"]!);
-        Assert.Equal($"[[{Task("OS_1D2_Chain_VDSO_1of10_5ms_Task").Id},1,0]]", MeasTask("OS_1B1_5ms_Task")["parents"]!.ToString(Newtonsoft.Json.Formatting.None));
+        Assert.Equal($"[[{Task("OS_1D2_Chain_VDSO_1of10_5ms_Task").Id},1,0]]", MeasTask("OS_1C1_5ms_Task")["parents"]!.ToString(Newtonsoft.Json.Formatting.None));
         Assert.Equal("%TASK_PRELUDE_uC2%OS_1ms_Task_uC2%CNT%", (string?)MeasTask("OS_1ms_Task_uC2")["activation_counter"]);
-        Assert.Contains(log, l => l.Contains("[INFO] chained OS_1B1_5ms_Task to OS_1D2_Chain_VDSO_1of10_5ms_Task"));
+        // the chained copy keeps its parent's period and its own processor
+        JObject c1 = MeasTask("OS_1C1_5ms_Task");
+        Assert.Equal((5.0, 1, "uC2"), ((double)c1["period"]!, (int)c1["proc"]!, (string?)c1["device"]));
+        Assert.Contains(log, l => l.Contains("[INFO] chained OS_1C1_5ms_Task to OS_1D2_Chain_VDSO_1of10_5ms_Task"));
 
         // a recording of the measured tasks imports against the generated .meas: the sync task's
         // first job is cropped away and its next one starts the hyperperiods, so 4 s give one
@@ -123,11 +126,14 @@ public sealed class GeneratorTests : TempDirectoryTest
             Tasks = [new SimTask(1, "OS_1ms_Task", 0, 0, 10, 1, 5_000, PhaseMs: 0.2),
                      new SimTask(2, "OS_2Q1_1000ms_Task", 0, 0, 5, 1000, 30_000, PhaseMs: 0.1),
                      new SimTask(3, "OS_5Q1_FrSyncnJob1_Chain_1of5_5ms_Task", 0, 0, 8, 5, 20_000, PhaseMs: 0.5),
-                     new SimTask(4, "OS_1ms_Task_uC2", 1, 1, 10, 1, 4_000, PhaseMs: 0.2)]
+                     new SimTask(4, "OS_1ms_Task_uC2", 1, 1, 10, 1, 4_000, PhaseMs: 0.2),
+                     new SimTask(5, "OS_1D2_Chain_VDSO_1of10_5ms_Task", 0, 0, 6, 5, 10_000, PhaseMs: 1),
+                     new SimTask(6, "OS_1C1_5ms_Task", 1, 1, 6, 5, 10_000, PhaseMs: 1.3)]
         };
         (string mdf, _) = recording.Write(Path.Combine(_dir, "rec"));
         ImportResult result = ImportTests.Import(mdf, new Dictionary<string, string> { ["meas"] = output.MeasPath });
-        Assert.Single(result.BinFiles);
+        var (_, _, rows) = ImportTests.ReadBin(Assert.Single(result.BinFiles));
+        Assert.Equal(200, rows[Task("OS_1C1_5ms_Task").Id].Count(r => r[2] == 10_000));
     }
 
     [Fact]

@@ -26,7 +26,7 @@ public sealed class LahTests : TempDirectoryTest
         string busPduSig = Path.Combine(dir, "bus_pdu_sig.csv");
         File.WriteAllText(busPduSig, "Bus;Pdu;Signal\nFlexRay_A;PDU_Brake;BrakeCmd\nVLAN_12;PDU_Steer;SteerAngle\n");
         string entities = Path.Combine(dir, "Entity_Mapping.csv");
-        File.WriteAllText(entities, "Entity;Replacement\nSwc_Torque;Swc_Torque_Rx\n");
+        File.WriteAllText(entities, "Swc_Torque;Swc_Torque_Rx\n");
         return new LahInputs(lah, busPduSig, entities);
     }
 

@@ -70,7 +70,6 @@ namespace TMAnalyzer.Core.Functions
                     IdOnProcessor = onProcessor++,
                     Name = (string?)task.Attribute("name"),
                     Priority = (int?)task.Attribute("priority") ?? 0,
-                    Processor = processor,
                     Core = processor,
                     Period = period,
                     Timer = period > 0 ? settings.Timers[0] : null,
@@ -129,7 +128,7 @@ namespace TMAnalyzer.Core.Functions
                 {
                     ["id"] = t.Id,
                     ["name"] = t.Name,
-                    ["period"] = t.Period,
+                    ["period"] = calculator.PeriodMs(t),
                     ["core"] = t.Core,
                     ["proc"] = t.Processor,
                     ["prio"] = t.Priority,
@@ -171,13 +170,17 @@ namespace TMAnalyzer.Core.EventChain.Calculator
         /// <summary>The least common multiple of the periods (in whole microseconds) of the tasks not ignored, in ms.</summary>
         public double HyperperiodMs()
         {
-            long lcm = project.SystemSetting.Tasks.Where(t => !t.Ignore && t.Period > 0)
-                .Select(t => (long)Math.Round(t.Period * 1000))
+            long lcm = project.SystemSetting.Tasks.Where(t => !t.Ignore && PeriodMs(t) > 0)
+                .Select(t => (long)Math.Round(PeriodMs(t) * 1000))
                 .Aggregate(1L, (a, b) => a / Gcd(a, b) * b);
             return lcm / 1000.0;
 
             static long Gcd(long a, long b) => b == 0 ? a : Gcd(b, a % b);
         }
+
+        /// <summary>The period in ms; a chained task's is its first parent's period times the modulo calls.</summary>
+        public double PeriodMs(OsTask task) => (task as OsTaskChained)?.Parent.FirstOrDefault(p => p.Task != null) is { } parent
+            ? PeriodMs(parent.Task!) * parent.ModuloCalls : task.Period;
 
         /// <summary>One [parent id, modulo calls, activation delay] per parent; the child follows its parent's latest activation.</summary>
         public List<long[]> Parents(OsTask task) =>

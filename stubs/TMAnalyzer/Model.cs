@@ -75,8 +75,8 @@ namespace TMAnalyzer.Model.SystemSettings
         public int IdOnProcessor { get; set; }
         public string? Name { get; set; }
         public string DisplayName => Name ?? $"task {Id}";
-        /// <summary>The processor's index in <see cref="SystemSetting.Processors"/>.</summary>
-        public int Processor { get; set; }
+        /// <summary>The processor's index in <see cref="SystemSetting.Processors"/>: the core, which the AMALTHEA reader sets to it.</summary>
+        public int Processor => Core;
         /// <summary>The period in milliseconds; 0 for a task without a periodic stimulus.</summary>
         public double Period { get; set; }
         public int Priority { get; set; }

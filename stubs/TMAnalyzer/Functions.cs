@@ -170,8 +170,8 @@ namespace TMAnalyzer.Core.EventChain.Calculator
         /// <summary>The least common multiple of the periods (in whole microseconds) of the tasks not ignored, in ms.</summary>
         public double HyperperiodMs()
         {
-            long lcm = project.SystemSetting.Tasks.Where(t => !t.Ignore && PeriodMs(t) > 0)
-                .Select(t => (long)Math.Round(PeriodMs(t) * 1000))
+            long lcm = project.SystemSetting.Tasks.Where(t => !t.Ignore).Select(PeriodMs).Where(period => period > 0)
+                .Select(period => (long)Math.Round(period * 1000))
                 .Aggregate(1L, (a, b) => a / Gcd(a, b) * b);
             return lcm / 1000.0;
 

@@ -52,21 +52,15 @@ public readonly record struct TimeWindow(double Start, double Stop)
 				samples[start..end]);
 		}
 
-		// Example: timestamps 0,1,2,3 with window [0.5, 2.5] keep 1,2 and add 2.5, so size is 3.
-		var size = count + (synthesizeEnd ? 1 : 0);
-		var newTimestamps = new double[size];
-		var newSamples = new double[size];
-		var index = 0;
-
-		Array.Copy(timestamps, start, newTimestamps, index, count);
-		Array.Copy(samples, start, newSamples, index, count);
-		index += count;
-		if (synthesizeEnd)
-		{
-			newTimestamps[index] = Stop;
-			// end - 1 is the last sample at or before Stop, which lies before Start when count is 0.
-			newSamples[index] = samples[end - 1];
-		}
+		// Only the sample at Stop is synthesized here; the early return took every other case.
+		// Example: timestamps 0,1,2,3 with window [0.5, 2.5] keep 1,2 and add 2.5, three samples.
+		var newTimestamps = new double[count + 1];
+		var newSamples = new double[count + 1];
+		Array.Copy(timestamps, start, newTimestamps, 0, count);
+		Array.Copy(samples, start, newSamples, 0, count);
+		newTimestamps[count] = Stop;
+		// end - 1 is the last sample at or before Stop, which lies before Start when count is 0.
+		newSamples[count] = samples[end - 1];
 
 		return (newTimestamps, newSamples);
 	}

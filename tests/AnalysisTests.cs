@@ -1,5 +1,6 @@
 using TMAnalyzer.Importers.Hcp1.Analysis;
 using TMAnalyzer.Importers.Hcp1.Mdf;
+using TMAnalyzer.Importers.Hcp1.Preparation;
 
 namespace TMAnalyzer.Importers.Hcp1.Tests;
 
@@ -38,13 +39,15 @@ public sealed class AnalysisTests
     {
         var net = new Dictionary<long, SortedDictionary<long, long[]>>();
         IntervalIntersector.IntersectNested([Window(0, 100, 1, 1, 1), Window(10, 30, 5, 1, 2), Window(15, 20, 9, 1, 3), Window(200, 210, 1, 2, 1),
-            Window(300, 310, 9, 2, 3), Window(310, 330, 1, 3, 1)], net);
+            Window(300, 310, 9, 2, 3), Window(310, 330, 1, 3, 1), Window(500, 600, 1, 4, 1), Window(500, 520, 9, 3, 3)], net);
         Assert.Equal(80, net[1][1][2]);
         Assert.Equal(15, net[2][1][2]);
         Assert.Equal(5, net[3][1][2]);
         Assert.Equal(10, net[1][2][2]);
         // task 1 starts where task 3 terminates: back to back, both keep their runtimes
         Assert.Equal((10, 20), (net[3][2][2], net[1][3][2]));
+        // task 3 starts with task 1 at 500: it is nested in task 1, not task 1 in it
+        Assert.Equal((80, 20), (net[1][4][2], net[3][3][2]));
 
         Assert.Throws<InvalidOperationException>(() => IntervalIntersector.IntersectNested([Window(0, 10, 1, 1, 1), Window(0, 20, 1, 1, 2)], []));
     }
@@ -57,6 +60,11 @@ public sealed class AnalysisTests
         Assert.Equal([1, 2, 3, 4, 5], net[1].Keys);
         Assert.Equal([3, 0, 0, 0], net[1][3]);
         Assert.Equal(2, net[2].Count);
+
+        // a counter that failed its plausibility test keys the jobs by index: the gap-filled job 1 gets its measured activation
+        var prepared = new PreparedTask([1, 2, 3], [0, 100, 200], [10, 0, 10], [-1, -1, -1], [0, 1, 1]);
+        var filled = InterruptionComputer.Compute(new Dictionary<int, PreparedTask> { [1] = prepared }, new Dictionary<int, TaskPlacement> { [1] = new(0, 1) });
+        Assert.Equal(new NetExecution(1, 100, 0, 100), filled[1][1]);
     }
 
     private static long[][] Rows(long first, long period, int count, long counter = 1) =>
@@ -65,14 +73,14 @@ public sealed class AnalysisTests
     [Fact]
     public void HyperperiodsStartWhereTheSyncChainBeginsAndTakeWholePeriods()
     {
-        // task 1: 10-tick periodic root; task 2: the 20-tick sync task, triggered by task 1; task 3 starts late; task 4 pseudo-periodic
+        // task 1: 10-tick periodic root; task 2: the 20-tick sync task, triggered by task 1; task 3 starts late; task 4 pseudo-periodic; task 5 periodic without rows
         var tasks = new Dictionary<int, long[][]>
         {
-            [1] = Rows(100, 10, 20), [2] = Rows(102, 20, 10), [3] = Rows(125, 10, 17), [4] = [[1, 101, 3, 101], [2, 133, 3, 133], [3, 141, 3, 141], [4, 177, 3, 177]]
+            [1] = Rows(100, 10, 20), [2] = Rows(102, 20, 10), [3] = Rows(125, 10, 17), [4] = [[1, 101, 3, 101], [2, 133, 3, 133], [3, 141, 3, 141], [4, 177, 3, 177]], [5] = []
         };
         var info = new Dictionary<int, HyperperiodTaskInfo>
         {
-            [1] = new(10, false, []), [2] = new(20, false, [[1, 1, 0]]), [3] = new(10, false, []), [4] = new(0, true, [])
+            [1] = new(10, false, []), [2] = new(20, false, [[1, 1, 0]]), [3] = new(10, false, []), [4] = new(0, true, []), [5] = new(10, false, [])
         };
 
         // sync row 1 is at 122, its trigger at 120; task 3 has nothing before it, so the next sync row (142 -> 140) is taken

@@ -47,8 +47,8 @@ public sealed class GeneratorTests : TempDirectoryTest
         string stageA = Directory.CreateDirectory(Path.Combine(dir, "results")).FullName;
         File.WriteAllText(Path.Combine(stageA, "hssl_pdus.csv"),
             "Bus;Pdu;Runnable\nHSSL_uC1_uC2;PDU_Torque;MoFFrm_uC1_Tx\nHSSL_uC1_uC2;PDU_Torque;Swc_Torque_Rx\n");
-        // no flxray_pdus.csv: the FlexRay CSVs are joined
-        File.WriteAllText(Path.Combine(stageA, "FlexRay_A.csv"), "Bus;Pdu;Runnable\nFR_A;PDU_Speed;FrIf_JobList\n");
+        // no flxray_pdus.csv: the FlexRay CSVs are joined; the first one's last line has no newline
+        File.WriteAllText(Path.Combine(stageA, "FlexRay_A.csv"), "Bus;Pdu;Runnable\nFR_A;PDU_Speed;FrIf_JobList");
         File.WriteAllText(Path.Combine(stageA, "FlexRay_B.csv"), "Bus;Pdu;Runnable\nFR_A;PDU_Yaw;FrIf_Job03\n");
         File.WriteAllText(Path.Combine(stageA, "can_pdus.csv"), "Bus;Pdu;Runnable\nCAN_1;PDU_Door;BswM_MainFunction\n");
         File.WriteAllText(Path.Combine(stageA, "Entity_Mapping.csv"), "Swc_Torque;Swc_Torque_Rx\n");
@@ -93,6 +93,7 @@ public sealed class GeneratorTests : TempDirectoryTest
 
         Assert.Equal(["PDU_Torque", "PDU_Speed", "PDU_Yaw", "PDU_Door"], settings.TimedPdus.OrderBy(p => p.Id).Select(p => p.Name));
         Assert.Equal(["HSSL_uC1_uC2", "FR_A", "CAN_1"], settings.DataBuses.OrderBy(b => b.Id).Select(b => b.Name));
+        Assert.Equal(["Bus;Pdu;Runnable", "FR_A;PDU_Speed;FrIf_JobList", "FR_A;PDU_Yaw;FrIf_Job03"], File.ReadLines(Path.Combine(_dir, "out", "flxray_pdus.csv")));
         // the receiver called by a task of each processor (and by an ignored one) goes to the one on the sender's processor
         Assert.Equal(["OS_1ms_Task", "OS_5Q1_UGW_1ms_Task"], settings.TimedPdus[0].ProcessingEntities.Select(e => e.Task?.Name));
         Assert.Equal("Swc_Torque_Rx", Assert.Single(settings.EventChainReplacements).Replacement);

@@ -10,10 +10,12 @@ public sealed class ModeAndStretchTests : TempDirectoryTest
     public void StartTerminateModeReadsTheStartTimes()
     {
         var recording = TestRecording.TwoProcessors();
-        recording = new TestRecording { Tasks = recording.Tasks, Sync = 2, PduReference = 3, StartTimes = true };
+        // both 32-bit tick counters wrap about 30 ms into the recording
+        recording = new TestRecording { Tasks = recording.Tasks, Sync = 2, PduReference = 3, StartTimes = true, ClockOffsets = [(1L << 32) - 3_000_000, (1L << 32) - 2_876_543] };
         (string mdf, _) = recording.Write(_dir);
 
         ImportResult result = ImportTests.Import(mdf, new Dictionary<string, string> { ["mode"] = "st" });
+        Assert.All(result.BinFiles, bin => Assert.All(ImportTests.ReadBin(bin).Tasks[1], row => Assert.Equal(5_000, row[2])));
 
         Assert.True(result.BinFiles.Count >= 2, string.Join("\n", result.Warnings));
         var (_, _, tasks) = ImportTests.ReadBin(result.BinFiles[0]);

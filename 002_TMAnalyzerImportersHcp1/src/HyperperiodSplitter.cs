@@ -87,11 +87,12 @@ namespace TMAnalyzer.Importers.Hcp1
 
             long first = result.Min();
 
-            // If a periodic task has no activation before the one just found, it hasn't been running long
-            // enough yet. Try again one activation of the synchronous task later.
+            // If a periodic task with activations has none before the one just found, it hasn't been
+            // running long enough yet. Try again one activation of the synchronous task later. A task
+            // without any activation is left out of the split, so it does not hold the search up.
             foreach (var (parentId, rows) in tasks)
                 if (taskInfo.TryGetValue(parentId, out var ti) && !ti.PseudoPeriodic &&
-                    rows.All(r => r[Activation] >= first))
+                    rows.Length > 0 && rows.All(r => r[Activation] >= first))
                     return FirstActivationTick(tasks, taskInfo, syncTaskId, skipRows + 1);
 
             return first;

@@ -183,9 +183,11 @@ public static class InterruptionComputer
             return null;
 
         var activationOf = new Dictionary<long, long>(task.ActivationCounter.Length);
+        // Keyed as ToIntersectionRows keys the rows: by the index when the counter is implausible.
+        var counterPlausible = !task.ActivationCounter.Any(counter => counter < 0);
         // TryAdd keeps the first activation when a counter repeats.
         for (var i = 0; i < task.ActivationCounter.Length; i++)
-            activationOf.TryAdd(task.ActivationCounter[i], task.Activation[i]);
+            activationOf.TryAdd(counterPlausible ? task.ActivationCounter[i] : i, task.Activation[i]);
         return activationOf;
     }
 }

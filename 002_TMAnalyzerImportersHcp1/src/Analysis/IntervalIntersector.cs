@@ -556,11 +556,11 @@ public static class IntervalIntersector
         if (rows.Count == 0 || rows[0].Length < MinimumColumns)
             throw new ArgumentException($"Each row needs at least {MinimumColumns} columns.", nameof(rows));
 
-        // Sorting by start, with higher priority first when starts are equal, puts the outer
-        // window ahead of what it contains.
+        // Sorting by start, with lower priority first when starts are equal, puts the outer
+        // window ahead of the higher-priority work it contains.
         var sorted = rows
             .OrderBy(row => row[Activation])
-            .ThenByDescending(row => row[Priority])
+            .ThenBy(row => row[Priority])
             .ToList();
 
         // Two rows with the same start and priority mean two windows on one core at

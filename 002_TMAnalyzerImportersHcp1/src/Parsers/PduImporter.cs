@@ -13,10 +13,9 @@ namespace TMAnalyzer.Importers.Hcp1.Parsers;
 /// HSSL_uC1_uC2;PDU_Torque;Swc_Torque_Rx
 /// </code>
 /// One row per runnable that sends or receives the PDU; the rows with the same bus and PDU make one
-/// PDU. A row repeating the header (files joined by the generator keep theirs) is skipped. A bus
-/// already in the project is reused; a new one is returned with id -1 for the caller to add. A
-/// runnable called by exactly one task of the project is allocated to that task; the others stay
-/// unallocated.
+/// PDU. A row repeating the header is skipped. A bus already in the project is reused; a new one is
+/// returned with id -1 for the caller to add. A runnable called by exactly one task of the project is
+/// allocated to that task; the others stay unallocated.
 /// </summary>
 public sealed class PduImporter
 {

@@ -100,8 +100,10 @@ public static class TaskPreparer
         long[] counter = filtered.ActivationCounter;
 
         ArrayOps.UpdateOverflow(acts, CounterOverflow);
-        // Start gets the same wrap correction as activation so that both stay on one time base.
+        // Start and terminate get the same wrap correction as activation so that all stay on one
+        // time base.
         ArrayOps.UpdateOverflow(st, CounterOverflow);
+        ArrayOps.UpdateOverflow(term, CounterOverflow);
         if (!hadNegativeBefore)
         {
             ArrayOps.UpdateOverflow(counter, CounterOverflow);

@@ -375,10 +375,9 @@ public sealed class Hcp1ProjectGenerator
         if (files.Count == 0)
             return null;
         var concatenated = Path.Combine(_inputs.OutputDirectory, fileName);
-        // Files are joined in ordinal path order with no separator, so each file's last line must
-        // end with a newline or it merges into the next file's first line. Header rows in every
-        // file are kept.
-        File.WriteAllText(concatenated, string.Concat(files.Select(File.ReadAllText)));
+        // Files are joined line by line in ordinal path order, so a last line without a newline
+        // does not merge into the next file. Only the first file's header row is kept.
+        File.WriteAllLines(concatenated, files.SelectMany((f, i) => File.ReadLines(f).Skip(i == 0 ? 0 : 1)));
         _log($"[INFO] {fileName} concatenated from {files.Count} file(s)");
         return concatenated;
     }

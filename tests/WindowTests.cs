@@ -116,8 +116,16 @@ public sealed class WindowTests : TempDirectoryTest
         Click(window, Button(window, "Cancel"));
         Assert.Null(await await WaitFor(() => run.IsCompleted ? run : null));
 
-        (_, _, model) = Open();
+        (_, window, model) = Open();
         Assert.Equal((project, meas, 1, 2), (model.ProjectPath, model.MeasPath, model.ModeIndex, model.SlicingIndex));
         Assert.False(model.GenerateProject);
+
+        // a generation that fails is named as the failing step, though a project path was restored
+        string model1 = Path.Combine(_dir, "R1_uC1.amxmi");
+        File.WriteAllText(model1, "{}");
+        (model.GenerateProject, model.AmaltheaUc1, model.MdfPath, model.Slices) = (true, model1, mdf, "[0,1]");
+        Click(window, Button(window, "Run"));
+        await WaitFor(() => model.StatusText.EndsWith(" failed.") ? model : null);
+        Assert.Equal("Generating the project failed.", model.StatusText);
     }
 }

@@ -212,6 +212,7 @@ public partial class Hcp1ImportWindow : Window
         // Each run gets a fresh token source. Cancel and window closing act on the latest one.
         _cts = new CancellationTokenSource();
         var token = _cts.Token;
+        var projectGenerated = false;
 
         try
         {
@@ -229,6 +230,7 @@ public partial class Hcp1ImportWindow : Window
                     _vm.ArtifactPaths());
                 var generated = await Task.Run(() => Hcp1ProjectGenerator.Generate(inputs,
                     line => Dispatcher.UIThread.Post(() => _vm.AppendLog(line)), token), token);
+                projectGenerated = true;
                 foreach (var warning in generated.Warnings)
                     _vm.AppendLog($"[WARNING] {warning}");
                 // Generated paths replace the ones entered, so the import below uses the new
@@ -345,11 +347,9 @@ public partial class Hcp1ImportWindow : Window
         }
         catch (Exception ex)
         {
-            // Reports generation as the failing step only while generation is on, no import result
-            // exists yet and ProjectPath is still empty. A project path kept from an earlier run
-            // makes this read "Import failed." instead.
-            _vm.SetStatus(_vm.GenerateProject && ImportResult is null
-                    && string.IsNullOrEmpty(_vm.ProjectPath)
+            // Reports generation as the failing step while generation is on and has not finished
+            // in this run, whatever project path or import result an earlier run left.
+            _vm.SetStatus(_vm.GenerateProject && !projectGenerated
                 ? "Generating the project failed."
                 : "Import failed.", isError: true);
             _vm.AppendLog(ex.Message);

@@ -1,5 +1,5 @@
 // Replacement for the MdfTools MDF 4 reader (not on NuGet), written from the calls in
-// 002_TMAnalyzerImportersHcp1/src/Mdf/MdfReader.cs. It reads ASAM MDF 4 files: the ID, HD, DG, CG,
+// TMAnalyzer.Importers.Hcp1/src/Mdf/MdfReader.cs. It reads ASAM MDF 4 files: the ID, HD, DG, CG,
 // CN, TX, SI, DT and DL blocks, the master time channel, and little-endian integer and float
 // channels (no conversions, no compressed DZ blocks, no big-endian or variable-length channels).
 using System.Text;

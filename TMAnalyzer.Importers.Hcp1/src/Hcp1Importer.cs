@@ -410,7 +410,7 @@ public sealed class Hcp1Importer : IMeasurementImporter
             return (cycles, offsets, checkpoints);
         }
 
-        var pducounter = new PduReferenceSeries(pduTask.TimeStamps, pduTask.Activation, pduTask.ActivationCounter);
+        var pduReference = new PduReferenceSeries(pduTask.TimeStamps, pduTask.Activation, pduTask.ActivationCounter);
 
         // Each raw FlexRay signal must be unique in the recording.
         MdfSignal? ReadUnique(string name, out string why)
@@ -442,8 +442,8 @@ public sealed class Hcp1Importer : IMeasurementImporter
                          $"the default offset {config.DefaultPduOffset} is used");
 
         // A null cycle signal is still passed on; the warning above says cycles then read as zero.
-        cycles = PduAlignment.Cycles(cycleSignal, pducounter);
-        offsets = PduAlignment.FlexRayOffsets(offsetSignal, pducounter, config.DefaultPduOffset);
+        cycles = PduAlignment.Cycles(cycleSignal, pduReference);
+        offsets = PduAlignment.FlexRayOffsets(offsetSignal, pduReference, config.DefaultPduOffset);
         // Checkpoints are aligned through the offsets, so with no offsets they are skipped
         // entirely.
         if (offsets.Count == 0)
@@ -467,7 +467,7 @@ public sealed class Hcp1Importer : IMeasurementImporter
                 if (signal != null)
                     raw.Add((checkpoint.Id, signal));
             }
-            checkpoints = PduAlignment.Checkpoints(raw, pducounter, offsets);
+            checkpoints = PduAlignment.Checkpoints(raw, pduReference, offsets);
         }
 
         return (cycles, offsets, checkpoints);

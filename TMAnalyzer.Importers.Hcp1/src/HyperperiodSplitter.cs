@@ -176,10 +176,10 @@ namespace TMAnalyzer.Importers.Hcp1
             // window is only used as the end boundary and gives no hyperperiod.
             for (int i = 0; i < hyperperiods.Count - 1; i++)
             {
-                var it = hyperperiods[i];
+                var window = hyperperiods[i];
 
                 // Skip windows without reference PDU data
-                if (!it.TryGetValue(pduReferenceId, out var pduRows))
+                if (!window.TryGetValue(pduReferenceId, out var pduRows))
                     continue;
 
                 long[] counters = pduRows.Select(r => r[ActivationCounter]).ToArray();
@@ -199,7 +199,7 @@ namespace TMAnalyzer.Importers.Hcp1
                     int until = Array.FindIndex(ppRows, from, r => r[Activation] >= starts[i + 1]);
                     // A pseudo-periodic task with no activation at or after the next start keeps
                     // all remaining rows.
-                    it[id] = until < 0 ? ppRows[from..] : ppRows[from..until];
+                    window[id] = until < 0 ? ppRows[from..] : ppRows[from..until];
                 }
 
                 // -1 marks an activation counter with no cycle entry; FlexRay offsets use the same
@@ -217,7 +217,7 @@ namespace TMAnalyzer.Importers.Hcp1
                 // Must follow the counter and checkpoint lookups, since it changes the shared rows
                 // in place. Checkpoint values are not clamped, so a 0 filler for a missing
                 // checkpoint ends up as -start.
-                Rebase(it, cp, starts[i]);
+                Rebase(window, cp, starts[i]);
 
                 // Deviation of this hyperperiod's start from the previous start plus one nominal hyperperiod
                 long expectedGapTicks = (long)(hyperperiodLengthMs * frequencyHz / 1000.0);
@@ -225,7 +225,7 @@ namespace TMAnalyzer.Importers.Hcp1
                     ? 0
                     : starts[i] - (starts[i - 1] + expectedGapTicks);
 
-                result.Add(new Hyperperiod(it, cycleRefs, cp, flexRayRefs, diff));
+                result.Add(new Hyperperiod(window, cycleRefs, cp, flexRayRefs, diff));
             }
 
             return result;

@@ -186,9 +186,9 @@ public static class SliceFinder
         // Example: breaks at 5 and 6 give end 4, so the first slice is (-inf, ts[4]) and start
         // becomes 5. The next break gives end 5, and 5 - 5 < 2, so it is absorbed instead of
         // producing a tiny slice.
-        foreach (int break_ in indexes)
+        foreach (int breakIndex in indexes)
         {
-            int end = break_ - 1;          // the slice ends where the gap begins
+            int end = breakIndex - 1;          // the slice ends where the gap begins
             // A break at index 0 or 1 leaves nothing before it and is skipped.
             if (end < 1)
                 continue;

@@ -152,22 +152,22 @@ public static class InterruptionComputer
             foreach (var row in records.Values)
             {
                 var start = row[1];
-                var activationCounter = row[3];
+                var activation = row[3];
 
                 // Only starts of exactly zero are treated as gap-filled. A counter with no
                 // measured activation keeps its zero start and zero activation.
                 if (start == 0 && activationOf is not null &&
-                    activationOf.TryGetValue(row[0], out var activation))
+                    activationOf.TryGetValue(row[0], out var measured))
                 {
-                    start = activation;
+                    start = measured;
                     // The Activation field here receives the counter-derived timestamp and not the
                     // counter, while row[0] remains the counter.
-                    activationCounter = activation;
+                    activation = measured;
                 }
 
                 executions.Add(new NetExecution(
                     ActivationCounter: row[0], Start: start, NetRuntime: row[2],
-                    Activation: activationCounter));
+                    Activation: activation));
             }
 
             result[taskId] = executions;

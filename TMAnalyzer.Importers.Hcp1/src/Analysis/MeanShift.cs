@@ -21,10 +21,10 @@ public static class MeanShift
 
         // With the default quantile of 0.2 and 12 samples, k is 2; fewer than 5 samples still give
         // k of 1.
-        int seedsPerSample = (int)(values.Length * quantile);
-        if (seedsPerSample < 1)
+        int neighbourCount = (int)(values.Length * quantile);
+        if (neighbourCount < 1)
         {
-            seedsPerSample = 1;
+            neighbourCount = 1;
         }
 
         var sorted = (double[])values.Clone();
@@ -36,7 +36,7 @@ public static class MeanShift
         for (int i = 0; i < values.Length; i++)
         {
             // The sample itself counts as its first neighbour, so k of 1 yields a distance of 0.
-            distances[i] = KthNearestDistance(sorted, i, seedsPerSample);
+            distances[i] = KthNearestDistance(sorted, i, neighbourCount);
         }
 
         double bandwidth = 0;

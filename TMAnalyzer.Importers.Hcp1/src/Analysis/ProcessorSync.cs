@@ -130,7 +130,7 @@ public static class ProcessorSync
         }
 
         // Only the reference series is sliced; each subject series is used whole.
-        var modeReference = ApplySlices(referenceSeries, referenceSlices);
+        var slicedReference = ApplySlices(referenceSeries, referenceSlices);
 
         // The reference processor always has an offset of 0, since every other offset is measured
         // against it.
@@ -140,9 +140,9 @@ public static class ProcessorSync
         foreach (int processor in series.Keys.Where(p => p != referenceProcessor).OrderBy(p => p))
         {
             var subject = series[processor];
-            long subjectOffset = activations.TryGetValue(processor, out var ref2) ? ref2.Offset : 0L;
+            long subjectOffset = activations.TryGetValue(processor, out var subjectActivation) ? subjectActivation.Offset : 0L;
             long[] deltas = Preparation.Delta.Compute(
-                modeReference.TimeStamps, modeReference.Activations, reference.Offset,
+                slicedReference.TimeStamps, slicedReference.Activations, reference.Offset,
                 subject.TimeStamps, subject.Activations, subjectOffset);
             if (deltas.Length == 0)
             {

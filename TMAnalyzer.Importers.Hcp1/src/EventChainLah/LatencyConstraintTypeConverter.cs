@@ -108,12 +108,12 @@ namespace TMAnalyzer.Importers.Hcp1.EventChainLah
             // Sender and receiver are both classified with the same signal name, so either may
             // become a SignalEvent.
             var sender = LahNode.Parse(record.SenderRnb, record.SenderSwc, record.SignalName, eventChains, replacements, record.SenderKey);
-            var reciver = LahNode.Parse(record.ReceiverRnb, record.ReceiverSwc, record.SignalName, eventChains, replacements, record.ReceiverKey);
+            var receiver = LahNode.Parse(record.ReceiverRnb, record.ReceiverSwc, record.SignalName, eventChains, replacements, record.ReceiverKey);
             var stimulusSync = new SyncRestriction(record.StimulusSyncWidth, record.StimulusSyncRelation);
             var responseSync =  new SyncRestriction(record.ResponseSyncWidth, record.ResponseSyncRelation);
             
             
-            return new LahLine(record.ChainName, sender, reciver, record.LatencyConstraintType, 
+            return new LahLine(record.ChainName, sender, receiver, record.LatencyConstraintType, 
                 record.SignalName, record.EventChainExecTimeUpperBound, record.EventChainExecTimeLowerBound, 
                 record.DataAge, record.PreventDataLoss, 
                 stimulusSync, responseSync, record.Requirement);
@@ -164,12 +164,12 @@ namespace TMAnalyzer.Importers.Hcp1.EventChainLah
                 var sig = split[2];
                 if (sig == "NO SIGNALS")
                     continue;
-                if (!_signalToPduMap.TryGetValue(sig, out var pduToBusMap))
-                    _signalToPduMap[sig] = pduToBusMap = [];
+                if (!_signalToPduMap.TryGetValue(sig, out var busToPduMap))
+                    _signalToPduMap[sig] = busToPduMap = [];
 
                 // Only the first PDU per signal and bus is kept; later ones are reported when a
                 // log is given.
-                var succeeded = pduToBusMap.TryAdd(bus, pdu);
+                var succeeded = busToPduMap.TryAdd(bus, pdu);
                 
                 if (!succeeded && log != null)
                     log($"Duplicate Bus,PDU,Signal. \"{line}\" at line {lineIdx+1} ");

@@ -160,11 +160,11 @@ public static class VirtualTaskCounter
             return null;
         }
 
-        int channels = prescalerSeries[0].Length;
-        long[] result = new long[channels];
+        int sampleCount = prescalerSeries[0].Length;
+        long[] result = new long[sampleCount];
 
         // Signals with no divisor are ignored; e.g. divisors 4, 6 and none give an LCM of 12.
-        long lcm = divisors.Aggregate(1L, (acc, d) => d is not int d_ ? acc : Lcm(acc, d_));
+        long lcm = divisors.Aggregate(1L, (acc, d) => d is not int divisor ? acc : Lcm(acc, divisor));
 
         bool offsetDetected = false;
         long offset = 0;

@@ -482,7 +482,7 @@ public sealed class Hcp1ProjectGenerator
 
     private void ImportChains(CurrentProject project)
     {
-        var ecf = new GraphMlImporter { Project = project };
+        var graphMlImporter = new GraphMlImporter { Project = project };
         List<GraphML> graphs;
         var lah = _inputs.Explicit("lah");
         if (lah != null)
@@ -498,15 +498,15 @@ public sealed class Hcp1ProjectGenerator
                 Warn("no Entity_Mapping.csv in the stage-A results; no entity replacements applied to the event chains");
             graphs = new LahEventChainBuilder(_log).Build(
                 new LahInputs(lah, busPduSig, entityMapping, _inputs.LahColumns)).ToList();
-            var chainFolder2 = Path.Combine(_inputs.OutputDirectory, StageAArtifact.EventChainFolderName(_inputs.Platform));
-            var written = LahEventChainBuilder.WriteGraphMl(graphs, chainFolder2);
-            _log($"[INFO] {written.Count} event chain file(s) written to {chainFolder2}");
+            var lahChainFolder = Path.Combine(_inputs.OutputDirectory, StageAArtifact.EventChainFolderName(_inputs.Platform));
+            var written = LahEventChainBuilder.WriteGraphMl(graphs, lahChainFolder);
+            _log($"[INFO] {written.Count} event chain file(s) written to {lahChainFolder}");
         }
         else if (_inputs.EventChainFolder() is { } chainFolder)
         {
             graphs = Directory.EnumerateFiles(chainFolder, "*.graphml")
                 .OrderBy(f => f, StringComparer.Ordinal)
-                .Select(ecf.LoadGraphML)
+                .Select(graphMlImporter.LoadGraphML)
                 .ToList();
         }
         else
@@ -515,7 +515,7 @@ public sealed class Hcp1ProjectGenerator
                 + " folder in the stage-A results; no event chains imported");
             return;
         }
-        ecf.ImportEventChains(graphs);
+        graphMlImporter.ImportEventChains(graphs);
     }
 
     /// <summary>Sets the measured flag of the first FrJobList 5 ms task in the

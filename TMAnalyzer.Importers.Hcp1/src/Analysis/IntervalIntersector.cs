@@ -198,19 +198,19 @@ public static class IntervalIntersector
                 // The lower-priority part before the new start is kept. The overlap goes to the
                 // new, higher-priority interval, and toIntersect continues from where the
                 // neighbour ends.
-                left[1] = toIntersect[0];
+                left[Terminate] = toIntersect[Activation];
                 intervals.Insert(startPtr++, left);
 
                 var intersected = (long[])toIntersect.Clone();
-                intersected[1] = interval[1];
+                intersected[Terminate] = interval[Terminate];
                 intervals.Insert(startPtr++, intersected);
 
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
             }
             else if (interval[Terminate] > toIntersect[Terminate])
             {
                 var left = (long[])interval.Clone();
-                left[1] = toIntersect[0];
+                left[Terminate] = toIntersect[Activation];
 
                 intervals.Insert(startPtr++, left);
 
@@ -218,23 +218,23 @@ public static class IntervalIntersector
 
                 // Setting start equal to end marks toIntersect as fully consumed, so it will not
                 // be inserted again.
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
 
                 // The neighbour is mutated in place to become its tail after the new interval.
                 // This works because it has already been removed from the list.
-                interval[0] = toIntersect[1];
+                interval[Activation] = toIntersect[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
             else
             {
-                interval[1] = toIntersect[0];
+                interval[Terminate] = toIntersect[Activation];
 
                 intervals.Insert(startPtr++, interval);
 
                 intervals.Insert(startPtr++, (long[])toIntersect.Clone());
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
             }
         }
         else if (interval[Terminate] < toIntersect[Terminate])
@@ -242,11 +242,11 @@ public static class IntervalIntersector
             //       <------>
             // <---->
             var intersected = (long[])toIntersect.Clone();
-            intersected[1] = interval[1];
+            intersected[Terminate] = interval[Terminate];
 
             intervals.Insert(startPtr++, intersected);
 
-            toIntersect[0] = interval[1];
+            toIntersect[Activation] = interval[Terminate];
         }
         else if (interval[Terminate] > toIntersect[Terminate])
         {
@@ -254,9 +254,9 @@ public static class IntervalIntersector
             //    <---->
             intervals.Insert(startPtr++, (long[])toIntersect.Clone());
 
-            toIntersect[0] = toIntersect[1];
+            toIntersect[Activation] = toIntersect[Terminate];
 
-            interval[0] = toIntersect[1];
+            interval[Activation] = toIntersect[Terminate];
 
             intervals.Insert(startPtr++, interval);
         }
@@ -266,7 +266,7 @@ public static class IntervalIntersector
             // <------->
             intervals.Insert(startPtr++, (long[])toIntersect.Clone());
 
-            toIntersect[0] = toIntersect[1];
+            toIntersect[Activation] = toIntersect[Terminate];
         }
 
         return startPtr;
@@ -287,7 +287,7 @@ public static class IntervalIntersector
             {
                 // The higher-priority neighbour keeps its whole window, and only the part of the
                 // new interval after it survives.
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -297,7 +297,7 @@ public static class IntervalIntersector
                 //	 <------>       X2
                 intervals.Insert(startPtr++, interval);
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
             }
         }
         else if (interval[Activation] > toIntersect[Activation])
@@ -307,11 +307,11 @@ public static class IntervalIntersector
                 //     <--------->   X1
                 // <---->            X2
                 var left = (long[])toIntersect.Clone();
-                left[1] = interval[0];
+                left[Terminate] = interval[Activation];
 
                 intervals.Insert(startPtr++, left);
 
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -319,11 +319,11 @@ public static class IntervalIntersector
             {
                 //     <--------->   X1
                 // <------------>    X2
-                toIntersect[1] = interval[0];
+                toIntersect[Terminate] = interval[Activation];
 
                 intervals.Insert(startPtr++, (long[])toIntersect.Clone());
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -340,7 +340,7 @@ public static class IntervalIntersector
             // <--------->       X2
             if (interval[Terminate] < toIntersect[Terminate])
             {
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -351,7 +351,7 @@ public static class IntervalIntersector
 
                 intervals.Insert(startPtr++, interval);
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
             }
         }
 
@@ -373,9 +373,9 @@ public static class IntervalIntersector
                 intervals.Insert(startPtr++, (long[])toIntersect.Clone());
                 valid = true;
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
 
-                interval[0] = toIntersect[1];
+                interval[Activation] = toIntersect[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -384,7 +384,7 @@ public static class IntervalIntersector
                 // <--------->       X1
                 // <------>          X2
 
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -393,8 +393,8 @@ public static class IntervalIntersector
                 // Same start, end and priority cannot be ordered, and the pre-check in Intersect
                 // should already have excluded this.
                 throw new InvalidOperationException(
-                    $"Two equal-priority intervals share activation {toIntersect[0]} " +
-                    $"and terminate {toIntersect[1]}.");
+                    $"Two equal-priority intervals share activation {toIntersect[Activation]} " +
+                    $"and terminate {toIntersect[Terminate]}.");
             }
         }
         else if (interval[Activation] < toIntersect[Activation])
@@ -403,7 +403,7 @@ public static class IntervalIntersector
             {
                 //     <------->     X1
                 // <----->           X2
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -413,7 +413,7 @@ public static class IntervalIntersector
                 // <------------>    X2
                 intervals.Insert(startPtr++, interval);
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
             }
         }
         else
@@ -426,25 +426,25 @@ public static class IntervalIntersector
             // Ties between equal priorities go to whichever started first.
             if (interval[Terminate] < toIntersect[Terminate])
             {
-                left[1] = interval[1];
+                left[Terminate] = interval[Terminate];
 
                 intervals.Insert(startPtr++, left);
 
-                toIntersect[0] = interval[1];
+                toIntersect[Activation] = interval[Terminate];
             }
             else if (interval[Terminate] == toIntersect[Terminate])
             {
                 intervals.Insert(startPtr++, left);
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
             }
             else
             {
                 intervals.Insert(startPtr++, left);
 
-                toIntersect[0] = toIntersect[1];
+                toIntersect[Activation] = toIntersect[Terminate];
 
-                interval[0] = toIntersect[1];
+                interval[Activation] = toIntersect[Terminate];
 
                 intervals.Insert(startPtr++, interval);
             }
@@ -465,10 +465,10 @@ public static class IntervalIntersector
             var taskId = stretch[TaskId];
             var activationCount = stretch[ActivationCounter];
 
-            var start = stretch[0];
+            var start = stretch[Activation];
             // Stretches of one job add up. For example, 0 to 10 and 400 to 405 give a runtime of
             // 15, not 405.
-            var runtime = stretch[1] - stretch[0];
+            var runtime = stretch[Terminate] - stretch[Activation];
             var activation = stretch[OriginalActivation];
 
             if (!netData.TryGetValue(taskId, out var task))

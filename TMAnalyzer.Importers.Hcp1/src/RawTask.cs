@@ -11,8 +11,7 @@ public sealed record SkippedTask(int TaskId, string Name, string Reason);
 public sealed record RawExtraction(IReadOnlyDictionary<int, RawTaskSeries> Tasks, IReadOnlyList<SkippedTask> Skipped);
 
 /// <summary>
-/// Stage 1 of the shift procedure: rebuilds each task's activation/response series from the traced
-/// signals.
+/// Rebuilds each task's activation/response series from the traced signals.
 /// </summary>
 public static class RawTaskExtractor
 {

@@ -314,7 +314,7 @@ public sealed class Hcp1Importer : IMeasurementImporter
         {
             // The activation counter may be recorded by several devices; only the one the
             // activation names is read.
-            TMAnalyzer.Importers.Hcp1.Mdf.MdfSignal? signal = reader.Occurrences(activation.Signal)
+            MdfSignal? signal = reader.Occurrences(activation.Signal)
                 .Where(o => o.SourcePath == activation.Device)
                 .Select(o => reader.Read([o], null).FirstOrDefault())
                 .FirstOrDefault(s => s != null);

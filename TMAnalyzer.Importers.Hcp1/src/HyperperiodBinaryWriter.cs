@@ -144,7 +144,7 @@ namespace TMAnalyzer.Importers.Hcp1
             // tasks.
             foreach (var (id, cpData) in checkpoints)
             {
-                writer.Write((int)id);
+                writer.Write(id);
                 // The length is written as a signed Int32 here, while the task section writes an
                 // unsigned UInt32.
                 writer.Write(cpData.Length);

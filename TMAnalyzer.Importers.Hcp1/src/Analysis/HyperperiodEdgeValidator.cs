@@ -20,8 +20,7 @@ public static class HyperperiodEdgeValidator {
         var slot = onStart ? Start : Activation;
         var result = new List<EdgeViolation>();
         for (var i = 0; i < hyperperiods.Count; i++) {
-            var hp = i;
-            foreach (var (taskId, instances) in hyperperiods[hp].Tasks.OrderBy(kv => kv.Key)) {
+            foreach (var (taskId, instances) in hyperperiods[i].Tasks.OrderBy(kv => kv.Key)) {
                 if (instances.Length == 0)
                     continue;
                 var lastInstance = instances[^1];
@@ -30,8 +29,8 @@ public static class HyperperiodEdgeValidator {
                 // is 30.
                 var distance = lastInstance[slot] - hyperperiodLengthTicks;
                 if (distance > allowedDistance)
-                    result.Add(new EdgeViolation(hp, taskId,
-                        $"task {taskId} still running {distance} ticks after the end of hyperperiod {hp}"));
+                    result.Add(new EdgeViolation(i, taskId,
+                        $"task {taskId} still running {distance} ticks after the end of hyperperiod {i}"));
             }
         }
         return result;

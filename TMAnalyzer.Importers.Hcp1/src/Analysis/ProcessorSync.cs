@@ -141,7 +141,7 @@ public static class ProcessorSync
         {
             var subject = series[processor];
             long subjectOffset = activations.TryGetValue(processor, out var subjectActivation) ? subjectActivation.Offset : 0L;
-            long[] deltas = Preparation.Delta.Compute(
+            long[] deltas = Delta.Compute(
                 slicedReference.TimeStamps, slicedReference.Activations, reference.Offset,
                 subject.TimeStamps, subject.Activations, subjectOffset);
             if (deltas.Length == 0)

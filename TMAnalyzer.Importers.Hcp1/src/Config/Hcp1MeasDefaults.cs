@@ -56,7 +56,7 @@ public static class Hcp1MeasDefaults
                 {
                     0 => (Uc1SyncTask, Uc1SyncOffset, true),
                     1 => (Uc2SyncTask, Uc2SyncOffset, false),
-                    _ => ((string?)null, 0L, false),
+                    _ => (null, 0L, false),
                 };
                 // An activation whose uC is neither 0 nor 1, or whose device has no binding, gets
                 // no default.

@@ -11,13 +11,12 @@ namespace TMAnalyzer.Importers.Hcp1.EventChainLah
         {
             // Any text other than the two exact phrases, including null or different casing, falls
             // back to plain Latency.
-            var ltcType = (text) switch
+            return text switch
             {
                 "age (backward)" => GraphMLEventChainExtension.LatencyConstraintType.LatencyAndAge,
                 "reaction (forward)" => GraphMLEventChainExtension.LatencyConstraintType.LatencyAndReaction,
                 _ => GraphMLEventChainExtension.LatencyConstraintType.Latency
             };
-            return ltcType;
         }
     }
 

@@ -465,11 +465,11 @@ public sealed class Hcp1ProjectGenerator
                 // Tasks are split between processors by Id: anything at or below the uC1 task
                 // count counts as uC1. This relies on the uC2 import appending its tasks after the
                 // uC1 ones.
-                bool? onUc1 = allocationAnchor.Task.Id <= _taskCountUc1;
+                bool onUc1 = allocationAnchor.Task.Id <= _taskCountUc1;
                 // Only the first task whose runnables contain the runnable name on the anchor's
                 // processor is taken. The name match is a substring match, so a short runnable
                 // name can hit unrelated runnables.
-                var task = tasksByRunnable.FirstOrDefault(c => onUc1 == true ? c.Id <= _taskCountUc1 : c.Id > _taskCountUc1);
+                var task = tasksByRunnable.FirstOrDefault(c => onUc1 ? c.Id <= _taskCountUc1 : c.Id > _taskCountUc1);
                 // Only the first non-anchor entity of the PDU is assigned, whichever pending
                 // entity the loop is on. Once it has a task, later iterations for the same PDU
                 // change nothing.

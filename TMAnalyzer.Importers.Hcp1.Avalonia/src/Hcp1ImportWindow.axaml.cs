@@ -121,9 +121,9 @@ public partial class Hcp1ImportWindow : Window
             _vm.ProjectPath = path;
             // Suggests a .meas with the same name beside the project, but only if no .meas path
             // was entered.
-            var calibration = Path.ChangeExtension(path, ".meas");
-            if (string.IsNullOrWhiteSpace(_vm.MeasPath) && File.Exists(calibration))
-                _vm.MeasPath = calibration;
+            var meas = Path.ChangeExtension(path, ".meas");
+            if (string.IsNullOrWhiteSpace(_vm.MeasPath) && File.Exists(meas))
+                _vm.MeasPath = meas;
         }
     }
 
@@ -282,7 +282,7 @@ public partial class Hcp1ImportWindow : Window
             _vm.AppendLog($"{result.BinFiles.Count} hyperperiod file(s) written");
             ImportResult = result;
 
-            // --- continue into the core pipeline: load project -> import AMLTH -> AMF ---
+            // --- continue into the core pipeline: load project -> import hyperperiods -> AMF ---
             var binFiles = result.BinFiles.ToArray();
             // Local copy, so the background lambdas below do not read window state off the UI
             // thread.

@@ -281,26 +281,26 @@ public class LahEventChainBuilder
 	/// Nodes are keyed by type, name, Swc and Id; the same entity across rows maps to the same pair
 	/// of nodes.
 	/// </summary>
-	private static (Node In, Node Out) GetOrAdd(IDictionary<(NodeType, string, string, int), (string In, string Out)> dict, LahNode node, graphml.GraphML ret)
+	private static (Node In, Node Out) GetOrAdd(IDictionary<(NodeType, string, string, int), (string In, string Out)> dict, LahNode node, graphml.GraphML graph)
 	{
 		if (!dict.TryGetValue((node.Type, node.Name, node.Swc, node.Id), out var ids))
 		{
 			// Ids come from NodeCount, so In and Out must be added one after the other to get
 			// distinct ids.
-			var nameIn = CreateNode(node.Type, ret.NodeCount, node.Name, node.Swc, In);
-			ret.AddNode(nameIn);
+			var nodeIn = CreateNode(node.Type, graph.NodeCount, node.Name, node.Swc, In);
+			graph.AddNode(nodeIn);
 
-			var nameOut = CreateNode(node.Type, ret.NodeCount, node.Name, node.Swc, Out);
-			ret.AddNode(nameOut);
+			var nodeOut = CreateNode(node.Type, graph.NodeCount, node.Name, node.Swc, Out);
+			graph.AddNode(nodeOut);
 
-			var edge = ret.AddEdge(nameIn, nameOut);
+			var edge = graph.AddEdge(nodeIn, nodeOut);
 			edge.SetEdgeType(DataFlow);
 
-			dict[(node.Type, node.Name, node.Swc, node.Id)] = (nameIn.Id, nameOut.Id);
-			return (nameIn, nameOut);
+			dict[(node.Type, node.Name, node.Swc, node.Id)] = (nodeIn.Id, nodeOut.Id);
+			return (nodeIn, nodeOut);
 		}
 
-		return (ret.GetNode(ids.In), ret.GetNode(ids.Out));
+		return (graph.GetNode(ids.In), graph.GetNode(ids.Out));
 	}
 
 	private static Node CreateNode(NodeType type, int count, string name, string busName, NodeEvent ev)

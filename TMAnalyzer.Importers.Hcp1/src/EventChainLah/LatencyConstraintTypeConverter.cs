@@ -148,9 +148,8 @@ namespace TMAnalyzer.Importers.Hcp1.EventChainLah
                 return;
             // Skip(1) drops the header, so lineIdx + 1 is the line number counted among the data
             // rows only.
-            foreach (var it in System.IO.File.ReadLines(busPduSigFile).Skip(1).Select((it, idx) => (it, idx)))
+            foreach (var (line, lineIdx) in System.IO.File.ReadLines(busPduSigFile).Skip(1).Select((it, idx) => (it, idx)))
             {
-                var (line, lineIdx) = it;
                 var split = line.Split(';');
                 if (split.Length < 3)
                     continue;

@@ -139,7 +139,7 @@ public sealed class MdfReader : IDisposable
         var toRead = requested.Concat(requested.Select(c => c.Master)).Distinct().ToList();
 
         // Keyed by channel handle, not by name, so occurrences with the same name stay apart.
-        var byName = new Dictionary<Mdf4Channel, MdfSignal>();
+        var byChannel = new Dictionary<Mdf4Channel, MdfSignal>();
         foreach (Mdf4Sampler sampler in Mdf4Sampler.CreateMany(toRead))
         {
             using (sampler)
@@ -164,7 +164,7 @@ public sealed class MdfReader : IDisposable
                         ? w.Apply(time, samples)
                         : (time, samples);
 
-                    byName[channel] = new MdfSignal
+                    byChannel[channel] = new MdfSignal
                     {
                         Name = channel.Name!,
                         SourcePath = channel.SourcePath,
@@ -177,7 +177,7 @@ public sealed class MdfReader : IDisposable
 
         // Rebuilds the caller's order, including duplicates; requested channels that no sampler
         // produced, such as master channels, are left out.
-        return requested.Where(byName.ContainsKey).Select(c => byName[c]).ToList();
+        return requested.Where(byChannel.ContainsKey).Select(c => byChannel[c]).ToList();
     }
 
     /// <inheritdoc />

@@ -9,15 +9,15 @@ public static class ArrayOps
             return;
         // Counts wraps seen so far; a drop between neighbours means one wrap, so 5, 2, 1 with
         // overflow 10 becomes 5, 12, 21.
-        var o = 0L;
+        var wraps = 0L;
         var lastValue = values[0];
         for(var i = 1; i < values.Length; i++)
         {
             // Compares raw values, so lastValue must be read before the correction below is added.
             if(lastValue > values[i])
-                o++;
+                wraps++;
             lastValue = values[i];
-            values[i] += o*overflowValue;
+            values[i] += wraps*overflowValue;
         }
     }
     // shift all values positive
